@@ -10,6 +10,7 @@ using Valdano.DradaRio.Common.ServiceFacadeInterface;
 using Valdano.DradaRio.Frameworkinterfaceproviders.Implementation;
 using Valdano.DradaRio.SystemFW;
 using Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.CADCAMService;
+using Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.WorkFacade;
 using Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.WorkFacade.InputProcessing;
 
 namespace Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Microsoft.Practices.Unity;
+using Unity;
 using Valdano.DradaRio.AppFW.BaseFramework;
 using Valdano.DradaRio.AppFW.BaseFramework.AppFWInterface;
 using Valdano.DradaRio.AppFW.DocumentManagement;
@@ -17,6 +17,7 @@ using Valdano.DradaRio.Common.ServiceFacadeInterface;
 using Valdano.DradaRio.CoreComponents.Interface.TaskFramework;
 using Valdano.DradaRio.Frameworkinterfaceproviders.Interface;
 using Valdano.DradaRio.SpaceClaimInfra.Utilities.ApplicationWindowHandler;
+using Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.WorkFacade;
 using Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.WorkFacade.InputProcessing;
 using Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.WorkFacade.SaveCloseHandlers;
 

@@ -5,6 +5,7 @@ using System.IO;
 using System.Runtime.Remoting.Contexts;
 using Valdano.DradaRio.Common.Infrastructure.Logging;
 using Valdano.DradaRio.SystemFW.Helper;
+using Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.CADCAMService;
 
 namespace Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.WorkFacade
 {
