@@ -184,10 +184,7 @@ namespace Valdano.DradaRio.CoreComponents.TaskFramework
                 status.Message = e.Message;
             }
 
-            if (status.IsError || status.IsException)
-            {
-                Console.Error.WriteLine($"Task {task.TaskId} failed: {status.Message}");
-            }
+            Console.WriteLine(status.IsError || status.IsException ? $"TASK {task.TaskId} failed: {status.Message}" : $"TASK {task.TaskId} ok");
 
             status.IsCompleted = true;
             List<Action> callbacks;
