@@ -136,7 +136,7 @@ namespace LanmeVik.Tests
         {
             using (var host = TestHost.Auto())
             {
-                var manager = CreateSessionManager(host);
+                var manager = host.CreateSessionManager(facade => new TcAutomaticFabPartHandler(facade), new TcBendInteractionService());
                 var saved = manager.CreateSession(1001, Guid.NewGuid(), new CancellationTokenSource());
                 Assert.Throws<ArgumentException>(() => manager.CreateSession(1001, Guid.NewGuid(), new CancellationTokenSource()));
                 Assert.False(manager.CanProcessNewRequest());
@@ -215,28 +215,6 @@ namespace LanmeVik.Tests
         }
 
         private static TiTaskBulletin Bulletin => TcComponentRegistry.Instance.GetRegisteredComponent<TiTaskBulletin>();
-
-        // The session manager wired as the builder wires it for the automatic worker (without the memory check).
-        private static TcCadCamSessionManager CreateSessionManager(TestHost host)
-        {
-            var registry = TcComponentRegistry.Instance;
-            var settings = registry.GetRegisteredComponent<TiApplicationSettingsManager>();
-            var documents = registry.GetRegisteredComponent<TiDocumentManager>();
-            var windows = registry.GetRegisteredComponent<TiWindowManager>();
-            var sessions = registry.GetRegisteredComponent<TiDataSessionManager>();
-            var contexts = registry.GetRegisteredComponent<TiContextManager>();
-            var processors = new List<TcInputProcessorBase>
-            {
-                new TcDesignInputProcessor(settings, documents, windows, sessions, contexts, Bulletin),
-                new TcBendInputProcessor(settings, documents, windows, sessions, contexts, Bulletin)
-            };
-            var errorReporter = new TcErrorReporter(new TcBendInteractionService());
-            var notifier = new TcPartStateNotifier(host.Service, errorReporter);
-            var partFacade = host.Launcher.PartFacade;
-            var factory = new TcCadCamSessionFactoryBase(() => new TcAutomaticFabPartHandler(partFacade), partFacade, notifier,
-                errorReporter, documents, () => processors, new List<TiClosePartCallback>(), host.Launcher.CutJobFacade);
-            return new TcCadCamSessionManager(factory, notifier);
-        }
 
         private static void WaitUntil(Func<bool> condition)
         {

@@ -234,25 +234,11 @@ namespace LanmeVik.Tests
             public Wiring(TestHost host)
             {
                 var registry = TcComponentRegistry.Instance;
-                var settings = registry.GetRegisteredComponent<TiApplicationSettingsManager>();
-                var documents = registry.GetRegisteredComponent<TiDocumentManager>();
-                Documents = documents;
+                Documents = registry.GetRegisteredComponent<TiDocumentManager>();
                 Windows = (TcWindowManager)registry.GetRegisteredComponent<TiWindowManager>();
-                var dataSessions = registry.GetRegisteredComponent<TiDataSessionManager>();
-                var contexts = registry.GetRegisteredComponent<TiContextManager>();
                 var bulletin = registry.GetRegisteredComponent<TiTaskBulletin>();
-                var processors = new List<TcInputProcessorBase>
-                {
-                    new TcDesignInputProcessor(settings, documents, Windows, dataSessions, contexts, bulletin),
-                    new TcBendInputProcessor(settings, documents, Windows, dataSessions, contexts, bulletin)
-                };
-                var partFacade = host.Launcher.PartFacade;
                 var interaction = new TcBendInteractionService();
-                var errorReporter = new TcErrorReporter(interaction);
-                var notifier = new TcPartStateNotifier(host.Service, errorReporter);
-                var factory = new TcCadCamSessionFactoryBase(() => new TcInteractiveFabPartHandler(partFacade), partFacade, notifier,
-                    errorReporter, documents, () => processors, new List<TiClosePartCallback>(), host.Launcher.CutJobFacade);
-                Sessions = new TcCadCamSessionManager(factory, notifier);
+                Sessions = host.CreateSessionManager(facade => new TcInteractiveFabPartHandler(facade), interaction);
                 // The launcher's own handler cancels every exit of the host's application, so this one gets its own.
                 Application = new TcApplication();
                 registry.Register<TiApplication>(Application);

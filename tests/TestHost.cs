@@ -1,15 +1,28 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using Valdano.DradaRio.AppFW.BaseFramework;
 using Valdano.DradaRio.AppFW.BaseFramework.AppFWInterface;
 using Valdano.DradaRio.AppFW.BaseFramework.ApplicationSettings;
+using Valdano.DradaRio.AppFW.DocumentManagement;
+using Valdano.DradaRio.AppFW.MVVM.ViewModel;
+using Valdano.DradaRio.AppFW.UIFramework;
+using Valdano.DradaRio.AppFW.ViewManagement;
 using Valdano.DradaRio.Common.BaseConnector.BaseService;
 using Valdano.DradaRio.Common.CadCamConnector.CadCamService;
 using Valdano.DradaRio.Common.ServiceFacadeInterface;
+using Valdano.DradaRio.Common.Infrastructure.Exceptions;
+using Valdano.DradaRio.Common.InfrastructureInterface;
+using Valdano.DradaRio.Common.InfrastructureInterface.Exceptions;
+using Valdano.DradaRio.CoreComponents.Interface.PersistenceInterface;
+using Valdano.DradaRio.CoreComponents.Interface.TaskFramework;
 using Valdano.DradaRio.SystemFW;
 using Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik;
+using Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.CADCAMService;
+using Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.WorkFacade.InputProcessing;
+using Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.WorkFacade.SaveCloseHandlers;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -88,6 +101,33 @@ namespace LanmeVik.Tests
             {
                 return Service.Notifications.Count(n => n == notification);
             }
+        }
+
+        /// <summary>
+        /// A session manager wired the way the builder wires it (without the memory check), with the given part load
+        /// strategy; the licence check in the dispatcher is left out, so the work behind it can be tried.
+        /// </summary>
+        public TcCadCamSessionManager CreateSessionManager(Func<TiPartFacade, TcFabPartHandler> partLoadStrategy,
+            TiInteractionService interaction)
+        {
+            var registry = TcComponentRegistry.Instance;
+            var settings = registry.GetRegisteredComponent<TiApplicationSettingsManager>();
+            var documents = registry.GetRegisteredComponent<TiDocumentManager>();
+            var windows = registry.GetRegisteredComponent<TiWindowManager>();
+            var sessions = registry.GetRegisteredComponent<TiDataSessionManager>();
+            var contexts = registry.GetRegisteredComponent<TiContextManager>();
+            var bulletin = registry.GetRegisteredComponent<TiTaskBulletin>();
+            var processors = new List<TcInputProcessorBase>
+            {
+                new TcDesignInputProcessor(settings, documents, windows, sessions, contexts, bulletin),
+                new TcBendInputProcessor(settings, documents, windows, sessions, contexts, bulletin)
+            };
+            var errorReporter = new TcErrorReporter(interaction);
+            var notifier = new TcPartStateNotifier(Service, errorReporter);
+            var partFacade = Launcher.PartFacade;
+            var factory = new TcCadCamSessionFactoryBase(() => partLoadStrategy(partFacade), partFacade, notifier,
+                errorReporter, documents, () => processors, new List<TiClosePartCallback>(), Launcher.CutJobFacade);
+            return new TcCadCamSessionManager(factory, notifier);
         }
 
         public void Dispose()
