@@ -45,19 +45,21 @@ namespace LanmeVik.Tests
                 Task("Set_Material", new ControlTasks.TcSetMaterialTaskParam { Material = new TcMaterial { Id = 3, Name = "1.4301" } }),
                 Task("Set_Machine", new TcSetMachineTaskParam { AlternativeId = Alternative }),
                 Task("Set_Part_Name", new TcSetPartNameTaskParam { PartName = "Bracket" }),
+                Task("Set_Part_FabId", new TcSetPartFabIdTaskParam { PartFabId = "1001" }),
                 Task("Set_RawMaterial", new TcSetRawMaterialTaskParam { RawMaterialName = "S235-2", RawMaterialId = 7 }),
                 Task("Set_Design_Tool_List_Task", new TcSetDesignToollistTaskParam { Toollist = new TcToolList { Name = "Fine" } }));
 
             var tasks = new TcDesignTaskCreator(document).GetAllTasks().ToList();
 
-            Assert.Equal(new[] { "Set_Material", "Set_Part_Name", "Set_RawMaterial", "Set_Design_Tool_List_Task" },
+            Assert.Equal(new[] { "Set_Material", "Set_Part_Name", "Set_Part_FabId", "Set_RawMaterial", "Set_Design_Tool_List_Task" },
                 tasks.Select(t => t.TaskId.TaskTypeID));
             var material = (Valdano.DradaRio.ApplicationDataSessionInfra.TcSetMaterialTaskParam)tasks[0].TaskParam;
             Assert.Equal("1.4301", material.MaterialName);
             Assert.Equal(3, material.MaterialId);
             Assert.Equal("Bracket", ((TcPartNameTaskParam)tasks[1].TaskParam).Name);
-            Assert.Equal(7, ((Valdano.DradaRio.ApplicationDataSessionInfra.TcSetMaterialTaskParam)tasks[2].TaskParam).MaterialId);
-            Assert.Equal("Fine", ((TcSetDesignToolListNameTaskParam)tasks[3].TaskParam).ToolListName);
+            Assert.Equal("1001", ((TcPartNameTaskParam)tasks[2].TaskParam).Name);
+            Assert.Equal(7, ((Valdano.DradaRio.ApplicationDataSessionInfra.TcSetMaterialTaskParam)tasks[3].TaskParam).MaterialId);
+            Assert.Equal("Fine", ((TcSetDesignToolListNameTaskParam)tasks[4].TaskParam).ToolListName);
 
             // A tool list that the tool library does not hold is refused.
             var unknownToolList = Document(Task("Set_Design_Tool_List_Task",

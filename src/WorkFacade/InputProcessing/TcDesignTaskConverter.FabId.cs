@@ -2,7 +2,6 @@ using Valdano.DradaRio.Common.TtngReadWriteInterface.ControlTasks;
 using Valdano.DradaRio.CoreComponents.Interface.TaskFramework;
 using Valdano.DradaRio.ProcessDataModel;
 using Valdano.DradaRio.SystemFW.Helper;
-using Valdano.DradaRio.TechnologyUtility;
 
 namespace Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.WorkFacade.InputProcessing
 {
