@@ -110,7 +110,7 @@ namespace LanmeVik.Tests
         }
 
         [Fact]
-        public void Cancel_DuringACalculation_SavesNothing_ReleasesThePart_AndTellsDocumentClosedOnce()
+        public void Cancel_DuringACalculation_SavesNothing_TellsDocumentClosedOnly_AndShutdownStillFollows()
         {
             using (var host = TestHost.Auto())
             {
@@ -119,13 +119,13 @@ namespace LanmeVik.Tests
                 host.Documents.Calculate(1001, "Bend", Slow(host.Actions("actions-1001.json")));
                 var gate = HoldWorker();
                 host.Documents.Cancel(1001);
+                Assert.True(host.Instance.Shutdown("after cancel"));
                 gate.Set();
-                host.WaitFor("DocumentClosed 1001");
-                WaitUntil(() => host.Documents.CanOpenDocument() && Bulletin.IsApplicationIdle());
-                Thread.Sleep(300);
+                Assert.True(host.Application.Exited.WaitOne(20000));
                 host.Documents.Cancel(1001);
 
-                Assert.Equal(1, host.Count("DocumentClosed 1001"));
+                Assert.Equal(new[] { "DocumentClosed 1001" }, host.Service.Notifications);
+                Assert.Null(host.Fab.FindPart(1001).ProcessingError);
                 Assert.Equal(before, StoredBytes(host, 1001));
                 Assert.Equal(resourcesBefore, Resources(host, 1001).Select(r => r.Id));
             }

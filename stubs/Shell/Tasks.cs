@@ -82,7 +82,8 @@ namespace Valdano.DradaRio.Common.Infrastructure.Threading.Tasks
 
         public static Task WhenAll(this IEnumerable<Task> tasks)
         {
-            return Task.WhenAll(tasks.ToList());
+            // Waits for every task to end, whether it ran to completion, faulted or was canceled.
+            return Task.WhenAll(tasks.Select(task => task.ContinueWith(t => { }, TaskScheduler.Default)).ToList());
         }
 
         public static Task WithTimeout(this Task task, int milliseconds)
@@ -152,7 +153,10 @@ namespace Valdano.DradaRio.Common.Infrastructure.Threading.Tasks
                     }
                     else if (t.IsCanceled)
                     {
+                        // A cancellation reaches the handler, and the chain stays canceled.
                         handler(new TaskCanceledException(t));
+                        tcs.TrySetCanceled();
+                        return;
                     }
                     tcs.TrySetResult(null);
                 }
