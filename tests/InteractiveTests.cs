@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -163,31 +164,44 @@ namespace LanmeVik.Tests
         }
 
         [Fact]
-        public void ParentProcessEndForcesACloseThatAsksYesNo_AndTheApplicationShutsDown()
+        public void ParentProcessEndForcesACloseThatAsksYesNo_OnTheConsoleChannel_AndTheApplicationShutsDown()
         {
             var parent = Process.Start(new ProcessStartInfo("sleep", "60") { UseShellExecute = false });
             var launcher = new TcTechZoneServiceLauncher();
-            var previous = Console.In;
+            var previousIn = Console.In;
+            var previousOut = Console.Out;
+            var input = new TypedInput();
+            var output = new StringWriter();
             try
             {
                 launcher.InitializeStartupComponent();
+                ((TcApplicationSettingsManager)TcComponentRegistry.Instance.GetRegisteredComponent<TiApplicationSettingsManager>())
+                    .SetValue("ConsoleChannel", "true");
                 launcher.RegisterProcessor(TeInputProcessorType.eDesign);
                 launcher.RegisterProcessor(TeInputProcessorType.eBend);
+                Console.SetIn(input);
+                Console.SetOut(output);
                 launcher.StartInteractiveService(parent.Id, TestHost.InteractiveAddress);
                 var application = (TcApplication)TcComponentRegistry.Instance.GetRegisteredComponent<TiApplication>();
                 var sketch = new TcSolutionDocument(Guid.NewGuid(), "Sketch", null) { IsModified = true };
                 TcComponentRegistry.Instance.GetRegisteredComponent<TiDocumentManager>().AddSolutionDocument(sketch);
-                Console.SetIn(new StringReader("c\nn\n"));
 
                 parent.Kill();
+                Assert.True(SpinWait.SpinUntil(() => output.ToString().Contains("[y/n]"), 10000));
+                input.Lines.Add("n");
                 Assert.True(application.Exited.WaitOne(10000));
                 Assert.StartsWith("[23310091", application.ExitReason);
-                Assert.Equal(-1, Console.In.Peek());
                 Assert.True(sketch.IsClosed);
+                // The console channel goes on reading requests after the answer.
+                input.Lines.Add("GetProductVersion");
+                Assert.True(SpinWait.SpinUntil(() => output.ToString().Contains("1.0.0.0"), 10000));
+                Assert.DoesNotContain("ERROR", output.ToString());
             }
             finally
             {
-                Console.SetIn(previous);
+                input.Lines.CompleteAdding();
+                Console.SetIn(previousIn);
+                Console.SetOut(previousOut);
                 launcher.StopServices();
                 launcher.Dispose();
                 if (!parent.HasExited)
@@ -195,6 +209,14 @@ namespace LanmeVik.Tests
                     parent.Kill();
                 }
             }
+        }
+
+        /// <summary>Standard input that the test types into, one line at a time.</summary>
+        private sealed class TypedInput : TextReader
+        {
+            public BlockingCollection<string> Lines { get; } = new BlockingCollection<string>();
+
+            public override string ReadLine() => Lines.TryTake(out var line, Timeout.Infinite) ? line : null;
         }
 
         private static T Answer<T>(string input, Func<T> ask)

@@ -1,12 +1,14 @@
 // Stand-in for the CAD/CAM connector service: in-process host registry, announcement, FAB notifications, console channel.
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.ServiceModel;
 using System.Threading;
 using Unity;
+using Valdano.DradaRio.AppFW.BaseFramework.ApplicationSettings;
+using Valdano.DradaRio.AppFW.UIFramework;
+using Valdano.DradaRio.SystemFW;
 using Valdano.DradaRio.WcfInfrastructureInterface;
 
 namespace Valdano.DradaRio.Common.CadCamConnector.CadCamService
@@ -233,8 +235,10 @@ namespace Valdano.DradaRio.Common.CadCamConnector.CadCamService
 
         private void StartConsoleChannel()
         {
-            if (!string.Equals(ConfigurationManager.AppSettings["ConsoleChannel"], "true",
-                    StringComparison.OrdinalIgnoreCase))
+            bool consoleChannel = false;
+            TcComponentRegistry.Instance.GetRegisteredComponent<TiApplicationSettingsManager>()?
+                .TryGetValue("ConsoleChannel", ref consoleChannel);
+            if (!consoleChannel)
             {
                 return;
             }
@@ -256,7 +260,7 @@ namespace Valdano.DradaRio.Common.CadCamConnector.CadCamService
         private static void ReadConsole()
         {
             string line;
-            while ((line = Console.In.ReadLine()) != null)
+            while ((line = TcConsoleInput.ReadRequest()) != null)
             {
                 if (string.IsNullOrWhiteSpace(line))
                 {
@@ -270,6 +274,11 @@ namespace Valdano.DradaRio.Common.CadCamConnector.CadCamService
                 }
 
                 Console.WriteLine(service == null ? "ERROR InvalidOperationException: no service host open" : service.Execute(line));
+            }
+
+            lock (mLock)
+            {
+                mConsoleThread = null;
             }
 
             ConsoleInputEnded.Set();

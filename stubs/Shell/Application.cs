@@ -4,6 +4,7 @@ using System.Collections.Concurrent;
 using System.Configuration;
 using System.Globalization;
 using System.Threading;
+using System.Threading.Tasks;
 using Valdano.DradaRio.AppFW.BaseFramework.AppFWInterface;
 using Valdano.DradaRio.AppFW.ViewManagement;
 using Valdano.DradaRio.Common.Infrastructure.Logging;
@@ -155,7 +156,7 @@ namespace Valdano.DradaRio.AppFW.UIFramework
             while (true)
             {
                 Console.WriteLine("{0}: {1} [{2}]", caption, message, string.Join("/", choices.ToCharArray()));
-                string line = Console.In.ReadLine();
+                string line = TcConsoleInput.ReadAnswer();
                 if (line == null)
                 {
                     return choices[choices.Length - 1];
@@ -166,6 +167,67 @@ namespace Valdano.DradaRio.AppFW.UIFramework
                     return line[0];
                 }
             }
+        }
+    }
+}
+
+namespace Valdano.DradaRio.AppFW.UIFramework
+{
+    // Standard input shared by the console channel's reader and the questions: while the reader runs, a question asked
+    // on another thread gets the next line it reads; otherwise the question reads standard input itself.
+    public static class TcConsoleInput
+    {
+        private static readonly object mLock = new object();
+        private static Thread mReader;
+        private static TaskCompletionSource<string> mQuestion;
+
+        // The reader's next request line, or null once input has ended; lines typed for a question are handed over.
+        public static string ReadRequest()
+        {
+            lock (mLock)
+            {
+                mReader = Thread.CurrentThread;
+            }
+
+            while (true)
+            {
+                string line = TcConsoleInput.ReadAnswer();
+                TaskCompletionSource<string> question;
+                lock (mLock)
+                {
+                    question = mQuestion;
+                    mQuestion = null;
+                    if (line == null)
+                    {
+                        mReader = null;
+                    }
+                }
+
+                if (question == null)
+                {
+                    return line;
+                }
+
+                question.SetResult(line);
+                if (line == null)
+                {
+                    return null;
+                }
+            }
+        }
+
+        public static string ReadAnswer()
+        {
+            TaskCompletionSource<string> question = null;
+            lock (mLock)
+            {
+                if (mReader != null && mReader != Thread.CurrentThread)
+                {
+                    question = mQuestion = new TaskCompletionSource<string>();
+                }
+            }
+
+            return question == null ? Console.In.ReadLine() : question.Task.Result;
         }
     }
 }
