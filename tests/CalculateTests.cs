@@ -65,6 +65,7 @@ namespace LanmeVik.Tests
                 Assert.Equal(2, host.Count("DocumentUpdated 1001"));
                 saved = StoredTtng(host, 1001);
                 Assert.Equal("Bracket-B", saved.WorkResults.GeometryAsDesignedResult.Values["PartName"]);
+                Assert.Equal(Alt3, saved.WorkResults.GeometryAsDesignedResult.Values["UnfoldingFromAlternative"]);
                 var alt3 = saved.WorkResults.AlternativeResults.Single(a => a.Id == Guid.Parse(Alt3)).Values;
                 Assert.Equal("Press-D", alt3["Machine"]);
                 Assert.Equal(saved.WorkResults.GeometryAsDesignedResult.Values["DesignRevision"], alt3["CalculatedRevision"]);

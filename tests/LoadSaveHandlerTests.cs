@@ -161,7 +161,9 @@ namespace LanmeVik.Tests
             var known = Info(sheet, "Cover-2D", "1002", 0, 0, 1);
             known.Is2DFile = true;
             var waiting = Info(sheet, "Side", "1004", 0, 0, 1);
+            var partsBefore = mHost.Fab.Parts.Count;
             mSave.SaveLayout(session.SolutionDocument, new Collection<TcPartInfo> { fresh, known, waiting }, session);
+            Assert.Equal(partsBefore + 1, mHost.Fab.Parts.Count);
 
             TcPart bracket = mHost.Fab.FindPart(1001), lid = mHost.Fab.FindPart(Id(fresh)), cover = mHost.Fab.FindPart(1002);
             Assert.Equal("Bracket", Ttng(Resource(bracket, BendWork, "Bracket.ttng")).WorkPart.Name);

@@ -248,15 +248,10 @@ namespace Valdano.DradaRio.Common.ServiceFacadeInterface
             return document.Save();
         }
 
+        // FAB stores the new part, with this id, on its first UpdatePart.
         public TiPart Create()
         {
-            lock (mStore.SyncRoot)
-            {
-                TcPart part = mStore.AddPart(null);
-                part.Name = part.Description = "Part-" + part.Id;
-                TcFabStore.Print("Create " + TcFabStore.Describe(part));
-                return part.Copy();
-            }
+            return mStore.NewPart();
         }
 
         public TiPart UpdatePart(TiPart part, TeBendWorkFileSyncMode syncMode, object options)
@@ -357,7 +352,7 @@ namespace Valdano.DradaRio.Common.ServiceFacadeInterface
         // Takes over what a client may change: description, raw material/material and the resources (new ones get ids).
         private TcPart Apply(TiPart part)
         {
-            TcPart stored = Require(part.Id);
+            TcPart stored = mStore.StoreCreatedPart(part.Id) ?? Require(part.Id);
             stored.Description = part.Description;
             TiRawMaterial raw = part.DesignPresetting.RawMaterial;
             stored.DesignPresetting.RawMaterial = raw == null ? null : (mStore.RawMaterials.FirstOrDefault(m => m.Id == raw.Id) ?? raw);

@@ -19,6 +19,7 @@ namespace Valdano.DradaRio.Common.ServiceFacadeInterface
     {
         private static TcFabStore sInstance;
         private readonly Dictionary<long, TcFileResource> mResources = new Dictionary<long, TcFileResource>();
+        private readonly Dictionary<long, TcPart> mCreatedParts = new Dictionary<long, TcPart>();
         private long mNextPartId;
         private long mNextResourceId;
         private long mNextCutJobId;
@@ -61,6 +62,7 @@ namespace Valdano.DradaRio.Common.ServiceFacadeInterface
                 RawMaterials.Clear();
                 CutJobs.Clear();
                 mResources.Clear();
+                mCreatedParts.Clear();
                 mNextPartId = 1001;
                 mNextResourceId = 5001;
                 mNextCutJobId = 7001;
@@ -135,6 +137,35 @@ namespace Valdano.DradaRio.Common.ServiceFacadeInterface
             var package = new TcPartFileResourcePackage { Id = StoreResource(id, filePath, bytes), ResourceType = type, FilePath = filePath };
             part.Details.Resources.Add(package);
             return package;
+        }
+
+        // A part handed out with a new id that the store holds only once StoreCreatedPart is called for it.
+        public TcPart NewPart()
+        {
+            lock (SyncRoot)
+            {
+                var part = new TcPart { Id = mNextPartId++ };
+                part.Name = part.Description = "Part-" + part.Id;
+                mCreatedParts[part.Id] = part;
+                return part.Copy();
+            }
+        }
+
+        // Stores the part that NewPart handed out with this id; null when there is none.
+        public TcPart StoreCreatedPart(long id)
+        {
+            lock (SyncRoot)
+            {
+                if (!mCreatedParts.TryGetValue(id, out TcPart part))
+                {
+                    return null;
+                }
+
+                mCreatedParts.Remove(id);
+                Parts.Add(part);
+                Print("Create " + Describe(part));
+                return part;
+            }
         }
 
         public TcCutJob NewCutJob()

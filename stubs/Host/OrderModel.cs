@@ -198,8 +198,8 @@ namespace Valdano.DradaRio.ApplicationDataSessionInfra
                     DesignRevision++;
                     break;
                 case "Update_Design_With_Unfolding_Changed_by_Bend":
-                    var adapt = Require<TcAdaptBendChangesTaskParam>(taskId, param);
-                    UnfoldingFromAlternative = GetAlternative(adapt.AlternativeId).Id;
+                    // A design task: it runs before the bend data is loaded, so it only records the alternative's id.
+                    UnfoldingFromAlternative = Require<TcAdaptBendChangesTaskParam>(taskId, param).AlternativeId;
                     break;
                 case "Compute_Empty_Alternative":
                     var add = Require<TcComputeSpecificAlternativeParam>(taskId, param);
