@@ -48,6 +48,7 @@ namespace LanmeVik.Tests
                 var saved = StoredTtng(host, 1001);
                 var design = saved.WorkResults.GeometryAsDesignedResult.Values;
                 Assert.Equal("Bracket-B", design["PartName"]);
+                Assert.Equal("Bracket 2mm, revised", design["Description"]);
                 Assert.Equal("DC01", design["Material"]);
                 Assert.Equal("DC01 1.5mm", design["RawMaterial"]);
                 var alternatives = saved.WorkResults.AlternativeResults.ToDictionary(a => a.Values["Name"], a => a.Values);
@@ -105,6 +106,13 @@ namespace LanmeVik.Tests
                 host.WaitFor("DocumentClosed 1001", 2);
                 host.WaitFor("DocumentUpdated 1001", 2);
                 Assert.Equal(TcErrorCodes.AutomaticProcessing.UnknownAutoProcessingError, host.Fab.FindPart(1001).ProcessingError);
+                Assert.Equal(before, StoredBytes(host, 1001));
+                WaitUntil(() => host.Documents.CanOpenDocument());
+
+                // A failing last task is checked like the others: the rename before it is not saved.
+                host.Documents.Calculate(1001, "Bend", Stream(Task("Set_Part_Name", null, "\"PartName\":\"Bracket-C\""),
+                                                             Task("Set_Alternative_Name", "6f1c2a10-0000-4000-8000-0000000000ff", "\"AlternativeName\":\"X\"")));
+                host.WaitFor("DocumentClosed 1001", 3);
                 Assert.Equal(before, StoredBytes(host, 1001));
                 WaitUntil(() => host.Documents.CanOpenDocument());
             }

@@ -154,10 +154,13 @@ namespace LanmeVik.Tests
                 Assert.True(wiring.Windows.IsAnyWindowModifiedAndVisible());
 
                 host.Fab.Parts.Add(part);
+                // Meanwhile FAB programs Alt 2 with its technology; the part the save hands back carries it to the claim.
+                part.Details.BendSolutions[1] = new Valdano.DradaRio.FadInterface.Bend.TcSinglePartBendSolution { SolutionGuid = Alt2, BendProgrammingType = Valdano.DradaRio.FadInterface.Bend.TeBendProgrammingType.FabTechnology };
                 Assert.True(Answer("y\n", () => wiring.Shutdown.CloseTecZone("FAB asks")));
                 Assert.True(wiring.Application.Exited.WaitOne(5000));
                 Assert.Equal(new[] { "DocumentUpdated 1001", "DocumentClosed 1001" }, host.Service.Notifications);
                 Assert.Equal(TeActionState.Null, part.ActionState);
+                Assert.Equal(new[] { Alt1, Alt2 }, part.ClaimedSolutions);
                 Assert.Empty(wiring.Documents.SolutionDocuments);
                 Assert.Contains(part.Details.Resources, r => r.ResourceType == TePartFileResourceTypes.BendMetaData);
             }

@@ -223,6 +223,9 @@ namespace LanmeVik.Tests
             TcPart partA = mHost.Fab.FindPart(Id(a)), partB = mHost.Fab.FindPart(Id(b));
             Assert.Equal(new object[] { "A", "A.geo", 1L }, new object[] { partA.Description, partA.ImportedGeometry, partA.DesignPresetting.RawMaterial.Id });
             Assert.Equal(new object[] { "B.geo", "C.geo" }, new object[] { partB.ImportedGeometry, mHost.Fab.FindPart(1002).ImportedGeometry });
+            // C's .geo is stored once: the update after the import keeps the id the first update gave it.
+            long geoC = mHost.Fab.FindPart(1002).Details.Resources.Single(r => r.ResourceType == TechnologyFile).Id;
+            Assert.NotEqual("C.geo", mHost.Fab.GetResource(geoC - 1).FilePath);
             Assert.Equal(1, mHost.Count($"NavigateTo 1001 None [{partA.Name}, {partB.Name}, Cover]"));
 
             var job = mHost.Fab.CutJobs.Single(j => j.Name == "Bracket");

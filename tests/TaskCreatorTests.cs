@@ -136,6 +136,9 @@ namespace LanmeVik.Tests
             Assert.Equal("Heavy", ((TcReplaceAlternativeContentsTaskParam)tasks[2].TaskParam).ToolListName);
             Assert.Equal(Alternative, ((TcComputeSpecificAlternativeParam)tasks[3].TaskParam).AlternativeId);
 
+            var unknownToolList = Document(Task("Set_ToolList", new TcSetToolListTaskParam { AlternativeId = Alternative, ToolList = new TcToolList { Name = "NoSuchList" } }));
+            Assert.Throws<ArgumentException>(() => new TcBendTaskCreator(unknownToolList).GetAllTasks());
+
             var wrongParam = Document(Task("Set_Machine", new TcSetPartNameTaskParam()));
             Assert.ThrowsAny<ArgumentException>(() => new TcBendTaskCreator(wrongParam).GetAllTasks());
         }

@@ -49,19 +49,19 @@ namespace Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.CADCAMService
             // Concat is lazy, so the shared list is not changed and each session sees its own
             // sequence: shared callbacks first, then the caller's.
             var callbacksToRegister = mClosePartCallbacks.Concat(new[] { closePartCallback });
-            // This handler goes only to the save handler; Create calls the generator again, so the
-            // session gets a separate part handler instance.
+            // The session gets the same part handler as its save handler, so it reads the part the
+            // save hands back.
             var fabPartHandler = mPartLoaderGenerator();
             TiSaveHandler saveHandler = new TcSaveToFabHandler(mPartFacade, mPartStateNotifier, mErrorReporter,
                                                                fabPartHandler, mCutJobFacade);
-            return Create(fabDocumentId, callbacksToRegister, sessionId, saveHandler, cancellationTokenSource);
+            return Create(fabDocumentId, callbacksToRegister, sessionId, saveHandler, fabPartHandler, cancellationTokenSource);
         }
 
         private TcCadCamSession Create(long fabDocumentId, IEnumerable<TiClosePartCallback> closePartCallbacks,
-                                       Guid sessionId, TiSaveHandler saveHandler,
+                                       Guid sessionId, TiSaveHandler saveHandler, TcFabPartHandler fabPartHandler,
                                        CancellationTokenSource cancellationTokenSource)
         {
-            return new TcCadCamSession(fabDocumentId, mPartLoaderGenerator(), saveHandler, closePartCallbacks,
+            return new TcCadCamSession(fabDocumentId, fabPartHandler, saveHandler, closePartCallbacks,
                                        mDocumentManager, mPartStateNotifier, mInputProcessors, sessionId,
                                        cancellationTokenSource);
         }

@@ -39,7 +39,7 @@ namespace Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.CADCAMService
         public bool SaveAllSessions()
         {
             bool result = true;
-            // This loop runs without the lock.
+            lock (mLock)
             foreach (TcCadCamSession session in mCadCamSessions.Values)
             {
                 try

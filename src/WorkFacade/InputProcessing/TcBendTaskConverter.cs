@@ -121,7 +121,7 @@ namespace Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.WorkFacade.InputProce
             // Looks for a bend segment list in the tool library by exact, case-sensitive name
             // match.
             var bendInfo = toolUtilityFacade.BendInfo<TiBendSegmentList>().FirstOrDefault(toolList => toolList.Name == toolListName);
-            if (string.IsNullOrEmpty(toolListName) && bendInfo == null)
+            if (string.IsNullOrEmpty(toolListName) || bendInfo == null)
                 throw new ArgumentException("Tool list is not present in the data base");
             // Only the tool list name slot is filled; the other content arguments are null.
             return new TsWorkTask

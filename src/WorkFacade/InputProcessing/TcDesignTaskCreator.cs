@@ -107,6 +107,7 @@ namespace Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.WorkFacade.InputProce
             return new[]
                        {
                            "Set_Part_Name",
+                           "Set_Part_Description",
                            "Set_Part_FabId",
                            "Set_Material",
                            "Set_RawMaterial",

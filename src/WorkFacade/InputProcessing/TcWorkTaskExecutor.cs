@@ -48,6 +48,19 @@ namespace Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.WorkFacade.InputProce
             TsWorkTask previousTask,
             CancellationToken cancellationToken)
         {
+            // The status of the finished task is read before the next one starts or the chain
+            // completes, so an error stops the chain, the last task's too.
+            if (!previousTask.IsEmpty)
+            {
+                var statusOfPreviousTask =
+                    mTaskBulletin.GetTaskStatusUsingActivityTrace(previousTask.TaskToken);
+                if (statusOfPreviousTask.IsError || statusOfPreviousTask.IsException)
+                {
+                    mRunningTask.SetException(new TcUnhandledException(statusOfPreviousTask.Message));
+                    return;
+                }
+            }
+
             if (workTasks.Any())
             {
                 var task = workTasks.First();
@@ -57,19 +70,6 @@ namespace Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.WorkFacade.InputProce
                 {
                     mRunningTask.SetCanceled();
                     return;
-                }
-
-                // The status of the finished task is read before the next one starts, so an error
-                // stops the chain.
-                if (!previousTask.IsEmpty)
-                {
-                    var statusOfPreviousTask =
-                        mTaskBulletin.GetTaskStatusUsingActivityTrace(previousTask.TaskToken);
-                    if (statusOfPreviousTask.IsError || statusOfPreviousTask.IsException)
-                    {
-                        mRunningTask.SetException(new TcUnhandledException(statusOfPreviousTask.Message));
-                        return;
-                    }
                 }
 
                 var workerTask = mTaskFactory.CreateAndQueueTask(
@@ -90,8 +90,7 @@ namespace Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.WorkFacade.InputProce
             }
             else
             {
-                // Reached only when the list is empty; on success the status of the last task is
-                // not checked.
+                // Reached only when the list is empty and the last task did not fail.
                 mRunningTask.SetResult(null);
             }
         }

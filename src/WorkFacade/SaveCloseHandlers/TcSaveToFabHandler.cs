@@ -183,7 +183,7 @@ namespace Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.WorkFacade.SaveCloseH
             var cutJobs = this.mCutJobFacade.Get().ToList();
             // An existing cut job matches on its name, or failing that on its description. When
             // one matches, no template is created or uploaded and only a status message is shown.
-            if (cutJobs.Any(job => !string.IsNullOrEmpty(job.Name) && (job.Name.Equals(nestingTemplateName) || job.Description.Equals(nestingTemplateName))))
+            if (cutJobs.Any(job => !string.IsNullOrEmpty(job.Name) && (job.Name.Equals(nestingTemplateName) || (!string.IsNullOrEmpty(job.Description) && job.Description.Equals(nestingTemplateName)))))
             {
                 // A name match wins over a description match when both exist.
                 templateforSp = cutJobs.FirstOrDefault(job => !string.IsNullOrEmpty(job.Name) && job.Name.Equals(nestingTemplateName))
@@ -508,9 +508,9 @@ namespace Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.WorkFacade.SaveCloseH
                             {
                                 TiPart fabPart = this.mPartFacade.GetPart(partID, TePartLoadOptions.Details);
                                 this.AddPartResource(fabPart, new MemoryStream(part.Geometry), TePartFileResourceTypes.TechnologyFile, part.Name + ".geo");
-                                this.mPartFacade.UpdatePart(fabPart, TeBendWorkFileSyncMode.Full, null);
-                                this.mPartFacade.ImportPartGeometry(fabPart, TeGeometryImportMode.AdoptByGeometry);
-                                this.mPartFacade.UpdatePart(fabPart, TeBendWorkFileSyncMode.Full, null);
+                                fabPart = this.mPartFacade.UpdatePart(fabPart, TeBendWorkFileSyncMode.Full, null);
+                                fabPart = this.mPartFacade.ImportPartGeometry(fabPart, TeGeometryImportMode.AdoptByGeometry);
+                                fabPart = this.mPartFacade.UpdatePart(fabPart, TeBendWorkFileSyncMode.Full, null);
                                 newPartDescriptionList.Add(fabPart.Name);
                             }
                         }
