@@ -76,6 +76,56 @@ namespace LanmeVik.Tests
         }
 
         [Fact]
+        public void Calculate_AppliesThePartLabellingRules_ToTheLabelPlacedOnThePart()
+        {
+            using (var host = TestHost.Auto())
+            {
+                var status = TestHost.Capture(() =>
+                {
+                    foreach (var id in new long[] { 1006, 1001, 1003 })
+                    {
+                        host.Documents.Calculate(id, "Bend", "[]");
+                        host.WaitFor("DocumentClosed " + id);
+                        WaitUntil(() => host.Documents.CanOpenDocument());
+                    }
+                });
+
+                // FAB's template differs and its alignment is No: the marker becomes a No for FAB's template.
+                var plate = StoredTtng(host, 1006).WorkResults.GeometryAsDesignedResult.Values;
+                Assert.Equal(new[] { "QR-Small", "No" }, new[] { plate["Labelling.Teilekennzeichnung"], plate["Labelling.TracingMarker"] });
+                // The same template, another alignment: the marker is removed and the barcode's processing type set.
+                var bracket = StoredTtng(host, 1001).WorkResults.GeometryAsDesignedResult.Values;
+                Assert.False(bracket.ContainsKey("Labelling.TracingMarker"));
+                Assert.Equal("NONE", bracket["Labelling.DataMatrixProcessingType"]);
+                // No labelling for the order while the part carries a template: the same for the note.
+                var frame = StoredTtng(host, 1003).WorkResults.GeometryAsDesignedResult.Values;
+                Assert.False(frame.ContainsKey("Labelling.TracingMarker"));
+                Assert.Equal("NONE", frame["Labelling.TextProcessingType"]);
+                Assert.Equal(2, Regex.Matches(status, @"STATUS Information \[23312001\]").Count);
+                Assert.Equal(1, Regex.Matches(status, @"STATUS Information \[23312002\]").Count);
+            }
+        }
+
+        [Fact]
+        public void Calculate_AnAssemblyWithExternalizedComponents_LeavesItsImportedFileOut_AndConsumesTheComponentMarker()
+        {
+            using (var host = TestHost.Auto())
+            {
+                var status = TestHost.Capture(() =>
+                {
+                    host.Documents.Calculate(1003, "Bend", "[]");
+                    host.WaitFor("DocumentClosed 1003");
+                });
+
+                Assert.Contains("STATUS Information [23310011]", status);
+                Assert.DoesNotContain(Resources(host, 1003), r => r.FilePath == "Frame.stp");
+                var frame = StoredTtng(host, 1003).WorkResults.GeometryAsDesignedResult.Values;
+                Assert.Equal("fab/1003/Frame.stp", frame["ImportedFilePath"]);
+                Assert.False(frame.ContainsKey("Component.AssemblyComponentUpdated"));
+            }
+        }
+
+        [Fact]
         public void Calculate_Faults_ForAnUnknownPartAndABusyHost_AndAFailingTaskWritesTheErrorToFabAndCloses()
         {
             using (var host = TestHost.Auto())
@@ -271,7 +321,7 @@ namespace LanmeVik.Tests
 
         private static byte[] StoredBytes(TestHost host, long partId)
         {
-            var package = Resources(host, partId).Single(r => r.ResourceType == TePartFileResourceTypes.BendWork || r.ResourceType == TePartFileResourceTypes.TtngProjectDocument);
+            var package = Resources(host, partId).Last(r => r.ResourceType == TePartFileResourceTypes.BendWork || r.ResourceType == TePartFileResourceTypes.TtngProjectDocument);
             return host.Fab.ReadResource(package.Id);
         }
 

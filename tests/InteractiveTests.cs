@@ -41,7 +41,7 @@ namespace LanmeVik.Tests
         {
             using (var host = TestHost.Interactive())
             {
-                var error = Capture(() =>
+                var error = TestHost.Capture(() =>
                 {
                     var fault = Assert.Throws<FaultException<TcOperationFault>>(() => host.Documents.OpenDocument(1001, "Bend", Alt1.ToString()));
                     Assert.Matches("^'[^']+':'[^']+'$", fault.Detail.Reason);
@@ -91,7 +91,7 @@ namespace LanmeVik.Tests
                 Assert.Equal(1, host.Count("DocumentClosed 1001"));
                 Assert.Null(wiring.Sessions.TryGetSession(1001));
                 // A renewal after the release would fail on the released part and report the connection lost.
-                Assert.DoesNotContain("[23310093]", Capture(() => Thread.Sleep(5500)));
+                Assert.DoesNotContain("[23310093]", TestHost.Capture(() => Thread.Sleep(5500)));
             }
         }
 
@@ -234,23 +234,6 @@ namespace LanmeVik.Tests
             {
                 Console.SetIn(previous);
             }
-        }
-
-        private static string Capture(Action action)
-        {
-            var previous = Console.Error;
-            var writer = new StringWriter();
-            Console.SetError(writer);
-            try
-            {
-                action();
-            }
-            finally
-            {
-                Console.SetError(previous);
-            }
-
-            return writer.ToString();
         }
 
         /// <summary>The session manager and interactive shutdown handler wired the way the builder wires them for the interactive service.</summary>

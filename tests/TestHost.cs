@@ -130,6 +130,24 @@ namespace LanmeVik.Tests
             return new TcCadCamSessionManager(factory, notifier);
         }
 
+        /// <summary>What the action writes to standard error: the status and log lines.</summary>
+        public static string Capture(Action action)
+        {
+            var previous = Console.Error;
+            var writer = new StringWriter();
+            Console.SetError(writer);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Console.SetError(previous);
+            }
+
+            return writer.ToString();
+        }
+
         public void Dispose()
         {
             Launcher.StopServices();

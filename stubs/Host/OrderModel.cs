@@ -14,6 +14,7 @@ using Valdano.DradaRio.Common.TtngReadWriteInterface;
 using Valdano.DradaRio.CoreComponents.Interface.PersistenceInterface;
 using Valdano.DradaRio.CoreComponents.Interface.TaskFramework;
 using Valdano.DradaRio.ProcessDataModel;
+using Valdano.DradaRio.SpaceClaimInfra.GeometryFramework;
 using Valdano.DradaRio.TaskFramework;
 using Valdano.DradaRio.ValdanoTechInfraInterface;
 
@@ -42,11 +43,13 @@ namespace Valdano.DradaRio.ApplicationDataSessionInfra
     public class TcOrderModel
     {
         // Keys of the TTNG work results: TcGeometryResult.Values and TcAlternativeResult.Values hold these properties by name.
+        // The designed part's values also hold the labelling placed on the part ("Labelling": Note or Barcode, its text
+        // attributes as "Labelling.<name>") and the text attributes of the part's component ("Component.<name>").
         public static readonly string[] DesignKeys =
         {
             "PartName", "Description", "FabId", "Material", "MaterialId", "RawMaterial", "RawMaterialId", "DesignToolList",
-            "UnfoldStrategy", "KFactor", "UnfoldToolList", "Geometry", "ImportFileName", "ImportPartName", "AssemblyDissolved",
-            "UnfoldingFromAlternative", "DesignRevision"
+            "UnfoldStrategy", "KFactor", "UnfoldToolList", "Geometry", "ImportedFilePath", "ImportFileName", "ImportPartName", "IsAssembly",
+            "HasExternalizeComponents", "AssemblyDissolved", "UnfoldingFromAlternative", "DesignRevision"
         };
 
         public static readonly string[] AlternativeKeys = { "Name", "Machine", "ToolList", "CalculatedRevision", "CompatibleRevision" };
@@ -88,6 +91,11 @@ namespace Valdano.DradaRio.ApplicationDataSessionInfra
         public byte[] ImportedContent { get; set; }
 
         public bool IsAssembly { get; set; }
+
+        public bool HasExternalizeComponents { get; set; }
+
+        // The labelling entity (note or barcode) placed on the part, if any.
+        public TcModelerEntity LabellingEntity { get; set; }
 
         public bool AssemblyDissolved { get; set; }
 
@@ -255,6 +263,13 @@ namespace Valdano.DradaRio.ApplicationDataSessionInfra
         public void WriteDesign(IDictionary<string, string> values)
         {
             Write(this, DesignKeys, values);
+            if (LabellingEntity != null)
+            {
+                values["Labelling"] = LabellingEntity is TcBarcode ? "Barcode" : "Note";
+                WriteAttributes("Labelling.", LabellingEntity.Attributes, values);
+            }
+
+            WriteAttributes("Component.", ComponentAttributes, values);
         }
 
         public void ReadDesign(IDictionary<string, string> values, string workPartName)
@@ -262,6 +277,30 @@ namespace Valdano.DradaRio.ApplicationDataSessionInfra
             Read(this, DesignKeys, values);
             PartName = string.IsNullOrEmpty(PartName) ? workPartName : PartName;
             Geometry = string.IsNullOrEmpty(Geometry) ? GeometryDrawNew : Geometry;
+            string labelling;
+            if (values.TryGetValue("Labelling", out labelling))
+            {
+                LabellingEntity = labelling == "Barcode" ? new TcBarcode() : (TcModelerEntity)new TcNote();
+                ReadAttributes("Labelling.", values, LabellingEntity.Attributes);
+            }
+
+            ReadAttributes("Component.", values, ComponentAttributes);
+        }
+
+        private static void WriteAttributes(string prefix, IDictionary<string, string> attributes, IDictionary<string, string> values)
+        {
+            foreach (var attribute in attributes)
+            {
+                values[prefix + attribute.Key] = attribute.Value;
+            }
+        }
+
+        private static void ReadAttributes(string prefix, IDictionary<string, string> values, IDictionary<string, string> attributes)
+        {
+            foreach (var value in values.Where(v => v.Key.StartsWith(prefix, StringComparison.Ordinal)))
+            {
+                attributes[value.Key.Substring(prefix.Length)] = value.Value;
+            }
         }
 
         public static void WriteAlternative(TcAlternativeModel alternative, IDictionary<string, string> values)

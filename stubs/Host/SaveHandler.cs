@@ -49,7 +49,8 @@ namespace Valdano.DradaRio.ValdanoTechnologyInfra.ProcessDataModel
             set { mModel.ImportPartName = value; }
         }
 
-        public TcAssemblyAspect AssemblyAspect => mModel.IsAssembly ? new TcAssemblyAspect() : null;
+        public TcAssemblyAspect AssemblyAspect =>
+            mModel.IsAssembly ? new TcAssemblyAspect { HasExternalizeComponents = mModel.HasExternalizeComponents } : null;
     }
 
     public class TcCadPartGeometry
@@ -69,15 +70,20 @@ namespace Valdano.DradaRio.ValdanoTechnologyInfra.ProcessDataModel
 
     public class TcModelerPart
     {
-        // The labelling entity (note or barcode) placed on the part, if any.
-        public TcModelerEntity LabellingEntity { get; set; }
+        private readonly TcOrderModel mModel;
 
-        // The labelling entity and the name of its template (attribute "Teilekennzeichnung").
+        public TcModelerPart(TcOrderModel model)
+        {
+            mModel = model;
+        }
+
+        // The labelling entity placed on the part and the name of its template (attribute "Teilekennzeichnung").
         public Tuple<TcModelerEntity, string> GetPartLabellingData()
         {
             string template = null;
-            LabellingEntity?.GetTextAttribute("Teilekennzeichnung", out template);
-            return Tuple.Create(LabellingEntity, template);
+            var entity = mModel.LabellingEntity;
+            entity?.GetTextAttribute("Teilekennzeichnung", out template);
+            return Tuple.Create(entity, template);
         }
     }
 
@@ -88,6 +94,7 @@ namespace Valdano.DradaRio.ValdanoTechnologyInfra.ProcessDataModel
         public TcCADComponent(TcOrderModel model)
         {
             mModel = model;
+            ModelerPart = new TcModelerPart(model);
         }
 
         public bool IsDeleted => !mModel.HasGeometry;
@@ -96,7 +103,7 @@ namespace Valdano.DradaRio.ValdanoTechnologyInfra.ProcessDataModel
 
         public bool IsAssembly => mModel.IsAssembly;
 
-        public TcModelerPart ModelerPart { get; } = new TcModelerPart();
+        public TcModelerPart ModelerPart { get; }
 
         public bool GetTextAttribute(string name, out string value)
         {
