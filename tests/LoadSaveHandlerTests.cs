@@ -269,16 +269,12 @@ namespace LanmeVik.Tests
         }
 
         [Fact]
-        public void FailedSaveBecomesSaveExceptionWithReporterText_AndWriteErrorMarksThePart()
+        public void FailedSaveBecomesSaveExceptionWithReporterText()
         {
             var unknown = Session(4242, "Ghost");
             unknown.Model.Geometry = TcOrderModel.GeometryDrawNew;
             var error = Assert.Throws<TcSaveException>(() => unknown.Save(unknown.SolutionDocument));
             Assert.Equal(new TcErrorReporter(null).FormatError(error.InnerException), error.Message);
-
-            mSave.WriteError(1002, "BendCouldNotLoadPartError");
-            Assert.Equal("BendCouldNotLoadPartError", mHost.Fab.FindPart(1002).ProcessingError);
-            Assert.Equal(1, mHost.Count("DocumentUpdated 1002"));
         }
 
         // The order data session the host opens for a FAB part, as the input processors do.

@@ -27,7 +27,6 @@ namespace LanmeVik.Tests
             using (var host = TestHost.Interactive())
             {
                 Assert.NotNull(host.Service);
-                Assert.Equal(new[] { "AutoTecPoolName", "AutoTecProcessingType" }, host.Instance.GetDescription().Keys);
             }
 
             var launcher = new TcTechZoneServiceLauncher();

@@ -90,7 +90,7 @@ namespace LanmeVik.Tests
         }
 
         [Fact]
-        public void ImportGeometryGoesToAKeptTempFile_OtherwiseANewPartIsDrawnFromTheDocumentsName()
+        public void ImportGeometryGoesToATempFile_OtherwiseANewPartIsDrawnFromTheDocumentsName()
         {
             var bytes = new byte[] { 1, 2, 3, 4 };
             var document = Document(Task("Import_Geometry",
