@@ -26,7 +26,6 @@ namespace Valdano.DradaRio.Common.CadCamConnector.CadCamService
 
     public enum TeDocumentType
     {
-        None,
-        Bend
+        None
     }
 }

@@ -20,20 +20,18 @@ namespace Valdano.DradaRio.Common.CadCamConnector.CadCamService
         private static TcCadCamService mConsoleService;
         private static Thread mConsoleThread;
 
-        private readonly IUnityContainer mContainer;
         private Uri mUri;
 
         // Set when standard input of the console channel has ended.
         public static readonly ManualResetEvent ConsoleInputEnded = new ManualResetEvent(false);
 
-        private TcCadCamService(IUnityContainer container)
+        private TcCadCamService()
         {
-            mContainer = container;
         }
 
         public static TcCadCamService Create(IUnityContainer container)
         {
-            return new TcCadCamService(container);
+            return new TcCadCamService();
         }
 
         public static TcCadCamService TryGetOpened(Uri uri)
@@ -50,8 +48,6 @@ namespace Valdano.DradaRio.Common.CadCamConnector.CadCamService
 
         // What FAB was told, e.g. "DocumentClosed 1001".
         public List<string> Notifications { get; } = new List<string>();
-
-        public string Announcement { get; private set; }
 
         public IDictionary<string, string> AnnouncedDescription { get; private set; }
 
@@ -84,9 +80,7 @@ namespace Valdano.DradaRio.Common.CadCamConnector.CadCamService
             Open(uri);
             AnnouncedDescription = new Dictionary<string, string>(InstanceHandler.GetDescription());
             AnnouncedVersion = InstanceHandler.GetProductVersion();
-            Announcement = string.Format("Announced at {0}: {1}, version {2}", uri, FormatPairs(AnnouncedDescription),
-                AnnouncedVersion);
-            Console.WriteLine(Announcement);
+            Console.WriteLine("Announced at {0}: {1}, version {2}", uri, FormatPairs(AnnouncedDescription), AnnouncedVersion);
             StartConsoleChannel();
         }
 

@@ -28,23 +28,16 @@ namespace Valdano.DradaRio.FadInterface
         public string FilePath { get; set; }
         public bool IsLink { get; set; }
         public byte[] Stream { get; set; }
-
-        public override string ToString()
-        {
-            return Id + " " + FilePath + " (" + ResourceType + ")";
-        }
     }
 
     public interface TiFileResource
     {
-        long Id { get; }
         string FilePath { get; }
         byte[] Stream { get; }
     }
 
     public class TcFileResource : TiFileResource
     {
-        public long Id { get; set; }
         public string FilePath { get; set; }
         public byte[] Stream { get; set; }
     }
@@ -155,7 +148,6 @@ namespace Valdano.DradaRio.FadInterface
         public DateTime LeaseExpires { get; set; }
         public IList<Guid> ClaimedSolutions { get; set; } = new List<Guid>();
         public string ProcessingError { get; set; }
-        public IDictionary<string, string> ProcessingErrorArguments { get; set; }
         public IList<string> AutoWork { get; set; } = new List<string>();
         public string ImportedGeometry { get; set; }
         public byte[] AssemblyStructure { get; set; }
@@ -249,7 +241,6 @@ namespace Valdano.DradaRio.FadInterface.Cut
 {
     public interface TiSinglePartCutSolution
     {
-        string Name { get; }
     }
 
     public interface TiCutSheet
@@ -300,7 +291,6 @@ namespace Valdano.DradaRio.FadInterface.Cut
         public string Description { get; set; }
         public TiRawMaterial RawMaterial { get; set; }
         public TcCutJobDetails Details { get; } = new TcCutJobDetails();
-        public bool IsTemplate { get; set; }
         public IList<string> AutoWork { get; } = new List<string>();
     }
 }
@@ -325,7 +315,6 @@ namespace Valdano.DradaRio.FabWcfContract
     public class TcRawMaterial : TiRawMaterial, Common.ServiceFacadeUtilityInterface.MaterialLibrary.TiRawMaterialInfo
     {
         public long Id { get; set; }
-        public string Name { get; set; }
         public TcMaterialData Material { get; set; }
     }
 }
@@ -342,6 +331,5 @@ namespace Valdano.DradaRio.Common.ServiceFacadeUtilityInterface.MaterialLibrary
     public interface TiRawMaterialInfo
     {
         long Id { get; }
-        string Name { get; }
     }
 }

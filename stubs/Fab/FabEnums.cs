@@ -27,7 +27,6 @@ namespace Valdano.DradaRio.FadInterface
 
     public enum TeGlobalState
     {
-        None,
         Calculated,
         ParametricParent,
         ToCalculate

@@ -102,16 +102,14 @@ namespace Valdano.DradaRio.Common.ServiceFacadeInterface
 {
     public class TcPartComponentSelection
     {
-        public bool IncludePart { get; set; }
         public IList<Guid> BendSolutions { get; set; }
-        public IList<string> CutSolutions { get; set; }
     }
 
     public class TcPartEntityFactory
     {
         public TcPartComponentSelection CreatePartComponentSelection(bool includePart, IEnumerable<Guid> bendSolutions, IEnumerable<string> cutSolutions)
         {
-            return new TcPartComponentSelection { IncludePart = includePart, BendSolutions = bendSolutions.ToList(), CutSolutions = cutSolutions.ToList() };
+            return new TcPartComponentSelection { BendSolutions = bendSolutions.ToList() };
         }
     }
 
@@ -213,7 +211,7 @@ namespace Valdano.DradaRio.Common.ServiceFacadeInterface
         public IEnumerable<TiFileResource> GetFileResources(long resourceId, TeFileResourceLoadOption option)
         {
             TcFileResource resource = mStore.GetResource(resourceId);
-            return resource == null ? new TiFileResource[0] : new TiFileResource[] { new TcFileResource { Id = resource.Id, FilePath = resource.FilePath, Stream = resource.Stream } };
+            return resource == null ? new TiFileResource[0] : new TiFileResource[] { new TcFileResource { FilePath = resource.FilePath, Stream = resource.Stream } };
         }
 
         // The stored TTNG document (project document, else the BendWork .ttng) or a new one named after the part,
@@ -333,7 +331,6 @@ namespace Valdano.DradaRio.Common.ServiceFacadeInterface
             {
                 TcPart stored = Require(id);
                 stored.ProcessingError = errorCode;
-                stored.ProcessingErrorArguments = new Dictionary<string, string>(arguments);
                 TcFabStore.Print("WriteProcessingError " + TcFabStore.Describe(stored) + " " + errorCode + string.Concat(arguments.Select(a => " " + a.Key + "=" + a.Value)));
             }
         }
@@ -395,9 +392,7 @@ namespace Valdano.DradaRio.Common.ServiceFacadeInterface
 
         public TiCutJob CreateTemplate()
         {
-            TcCutJob job = mStore.NewCutJob();
-            job.IsTemplate = true;
-            return job;
+            return mStore.NewCutJob();
         }
 
         public void UpdateCutJobTemplate(TiCutJob job)

@@ -121,7 +121,7 @@ namespace Valdano.DradaRio.Common.ServiceFacadeInterface
                 mNextResourceId = Math.Max(mNextResourceId, id + 1);
                 if (bytes != null || !mResources.ContainsKey(id))
                 {
-                    mResources[id] = new TcFileResource { Id = id, FilePath = filePath, Stream = bytes };
+                    mResources[id] = new TcFileResource { FilePath = filePath, Stream = bytes };
                 }
                 else
                 {
@@ -209,7 +209,7 @@ namespace Valdano.DradaRio.Common.ServiceFacadeInterface
 
             foreach (JToken m in root["RawMaterials"] ?? new JArray())
             {
-                RawMaterials.Add(new TcRawMaterial { Id = (long)m["Id"], Name = (string)m["Name"], Material = m["Material"]?.ToObject<TcMaterialData>() });
+                RawMaterials.Add(new TcRawMaterial { Id = (long)m["Id"], Material = m["Material"]?.ToObject<TcMaterialData>() });
             }
 
             var subParts = new Dictionary<TcPart, JToken>();

@@ -25,7 +25,6 @@ namespace SpaceClaim.Api.V16.Geometry
         public static Vector operator *(double s, Vector a) => new Vector(s * a.X, s * a.Y, s * a.Z);
         public static Vector Cross(Vector a, Vector b) => new Vector(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X);
         public Direction Direction => Direction.Create(X, Y, Z);
-        public override string ToString() => $"({X}, {Y}, {Z})";
     }
 
     // default(Point) is the origin.
@@ -47,8 +46,6 @@ namespace SpaceClaim.Api.V16.Geometry
         public static Point Create(double x, double y, double z) => new Point(x, y, z);
         public static Vector operator -(Point a, Point b) => new Vector(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static Point operator +(Point a, Vector b) => new Point(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
-        public static Point operator -(Point a, Vector b) => new Point(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
-        public override string ToString() => $"({X}, {Y}, {Z})";
     }
 
     public struct Direction
@@ -81,7 +78,6 @@ namespace SpaceClaim.Api.V16.Geometry
 
         public static Direction operator -(Direction a) => new Direction(-a.X, -a.Y, -a.Z);
         public static Direction Cross(Direction a, Direction b) => Vector.Cross(a.UnitVector, b.UnitVector).Direction;
-        public override string ToString() => $"({X}, {Y}, {Z})";
     }
 
     public struct Frame
@@ -107,8 +103,6 @@ namespace SpaceClaim.Api.V16.Geometry
             var dot = x.X * y.X + x.Y * y.Y + x.Z * y.Z;
             return new Frame(origin, dirX, (y - dot * x).Direction);
         }
-
-        public override string ToString() => $"Frame {Origin} x{DirX} y{DirY}";
     }
 
     // Affine map: 3x3 linear part (row-major) plus translation; default(Matrix) acts as Identity.
@@ -282,17 +276,10 @@ namespace SpaceClaim.Api.V16.Geometry
 
             return b.IsEmpty ? a : Create(a.MinCorner, a.MaxCorner, b.MinCorner, b.MaxCorner);
         }
-
-        public override string ToString() => IsEmpty ? "Box empty" : $"Box {MinCorner}-{MaxCorner}";
-    }
-
-    public interface ITrimmedCurve
-    {
-        Box GetBoundingBox(Matrix trans);
     }
 
     // A straight curve between two points.
-    public class CurveSegment : ITrimmedCurve
+    public class CurveSegment
     {
         public CurveSegment(Point startPoint, Point endPoint)
         {

@@ -15,7 +15,6 @@ namespace SpaceClaim.Api.V16
     public class Document
     {
         public CoreProperties CoreProperties { get; } = new CoreProperties();
-        public IList<Part> Parts { get; } = new List<Part>();
     }
 
     public interface IPart
@@ -33,17 +32,12 @@ namespace SpaceClaim.Api.V16
         public Part(Document document, string name)
         {
             Document = document;
-            Name = name;
-            document.Parts.Add(this);
         }
 
         public Document Document { get; }
-        public string Name { get; set; }
         public IList<Component> Components { get; } = new List<Component>();
         public IList<IDesignCurve> Curves { get; } = new List<IDesignCurve>();
         public IList<CoordinateSystem> CoordinateSystems { get; } = new List<CoordinateSystem>();
-
-        public static Part Create(Document document, string name) => new Part(document, name);
     }
 
     public class CoordinateSystem
@@ -105,8 +99,6 @@ namespace SpaceClaim.Api.V16
 
         // The template as placed: its coordinate systems mapped by Placement.
         public IPart Content => new TcPlacedContent(Template.CoordinateSystems.Select(cs => new CoordinateSystem(cs.Name, Placement * cs.Frame)).ToList());
-
-        public static Component Create(Part parent, Part template) => new Component(parent, template);
 
         // Curves of the template and of its nested components, placed (shapes mapped to the parent's coordinates).
         public ICollection<T> GetDescendants<T>()

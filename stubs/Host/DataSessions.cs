@@ -13,7 +13,6 @@ using Valdano.DradaRio.FadInterface.Design;
 using Valdano.DradaRio.Interface.AppFW.AppFWInterface;
 using Valdano.DradaRio.SystemFW;
 using Valdano.DradaRio.TaskFramework;
-using Valdano.DradaRio.UndoRedoClientFramework;
 
 namespace Valdano.DradaRio.Interface.AppFW.AppFWInterface
 {
@@ -22,8 +21,7 @@ namespace Valdano.DradaRio.Interface.AppFW.AppFWInterface
         INVALIDTECHNOLOGY,
         TOP,
         System,
-        Design,
-        Bend
+        Design
     }
 }
 
@@ -73,12 +71,10 @@ namespace Valdano.DradaRio.AppFW.MVVM.ViewModel
 {
     public interface TiContextManager
     {
-        TeTechnologyContext ActiveContext { get; set; }
     }
 
     public class TcContextManager : TiContextManager
     {
-        public TeTechnologyContext ActiveContext { get; set; } = TeTechnologyContext.Design;
     }
 }
 
@@ -88,17 +84,6 @@ namespace Valdano.DradaRio.ApplicationDataSessionInfra
     {
         private readonly object mLock = new object();
         private readonly List<TiDataSession> mSessions = new List<TiDataSession>();
-
-        public IEnumerable<TiDataSession> Sessions
-        {
-            get
-            {
-                lock (mLock)
-                {
-                    return mSessions.ToList();
-                }
-            }
-        }
 
         public TiDataSession GetDataSession(Guid orderId, TeTechnologyContext context)
         {
@@ -297,12 +282,6 @@ namespace Valdano.DradaRio.ApplicationDataSessionInfra
             {
                 Model.Apply(taskId?.TaskTypeID, taskParam);
                 SolutionDocument.SyncAlternatives(Model);
-            }
-
-            var undoManager = TcComponentRegistry.Instance.GetRegisteredComponent<TiUndoRedoClientManager>();
-            if (undoManager != null && !undoManager.SpaceClaimCheckPointHidden)
-            {
-                undoManager.AddCheckPoint(taskId?.TaskTypeID);
             }
         }
 

@@ -22,8 +22,6 @@ namespace Valdano.DradaRio.AppFW.DocumentManagement
         bool IsClosed { get; }
 
         TcRootPart RootPart { get; }
-
-        IList<TiDocument> LinkedDocuments { get; }
     }
 
     public interface TiSolutionDocument : TiDocument
@@ -68,8 +66,6 @@ namespace Valdano.DradaRio.AppFW.DocumentManagement
         public bool IsClosed { get; internal set; }
 
         public TcRootPart RootPart { get; } = new TcRootPart();
-
-        public IList<TiDocument> LinkedDocuments { get; } = new List<TiDocument>();
 
         public override string ToString()
         {
@@ -237,10 +233,6 @@ namespace Valdano.DradaRio.AppFW.ViewManagement
 {
     public interface TiWindowManager
     {
-        TiDocument ActiveWindow { get; }
-
-        bool IsInForeground { get; set; }
-
         bool IsAnyWindowModifiedAndVisible();
 
         void CloseAllNativeWindows();
@@ -251,8 +243,6 @@ namespace Valdano.DradaRio.AppFW.ViewManagement
     public class TcWindowManager : TiWindowManager
     {
         public TiDocument ActiveWindow { get; private set; }
-
-        public bool IsInForeground { get; set; }
 
         private static TiDocumentManager Documents => TcComponentRegistry.Instance.GetRegisteredComponent<TiDocumentManager>();
 
@@ -300,15 +290,7 @@ namespace Valdano.DradaRio.AppFW.PersistenceUtility
     {
         public static void LinkDocuments(TiDocument first, TiDocument second)
         {
-            if (!first.LinkedDocuments.Contains(second))
-            {
-                first.LinkedDocuments.Add(second);
-            }
-
-            if (!second.LinkedDocuments.Contains(first))
-            {
-                second.LinkedDocuments.Add(first);
-            }
+            // The stand-in keeps no links between documents.
         }
     }
 

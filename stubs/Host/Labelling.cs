@@ -3,15 +3,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Valdano.DradaRio.CoreComponents.Interface.QualityAttribute;
-using Valdano.DradaRio.SystemFW;
-using Valdano.DradaRio.UndoRedoClientFramework;
 
 namespace Valdano.DradaRio.CoreComponents.Interface.QualityAttribute
 {
     public enum TeQualityAttributeType
     {
-        No,
-        Yes
+        No
     }
 
     public struct TsQualtityAttribute
@@ -66,20 +63,11 @@ namespace Valdano.DradaRio.CoreComponents.Interface.QualityAttribute
 
     public interface TiQualityAttributeSpecification
     {
-        string Name { get; }
-
         TcDialogSpecification DialogSpecification { get; }
     }
 
     public class TcQualityAttributeSpecification : TiQualityAttributeSpecification
     {
-        public TcQualityAttributeSpecification(string name)
-        {
-            Name = name;
-        }
-
-        public string Name { get; }
-
         public TcDialogSpecification DialogSpecification { get; } = new TcDialogSpecification();
     }
 
@@ -106,7 +94,7 @@ namespace Valdano.DradaRio.CoreComponents.Interface.QualityAttribute
                 TiQualityAttributeSpecification specification;
                 if (!specifications.TryGetValue(name, out specification))
                 {
-                    specifications[name] = specification = new TcQualityAttributeSpecification(name);
+                    specifications[name] = specification = new TcQualityAttributeSpecification();
                 }
 
                 return specification;
@@ -187,46 +175,11 @@ namespace Valdano.DradaRio.UndoRedoClientFramework
     {
         // While set, changes leave no undo checkpoint.
         bool SpaceClaimCheckPointHidden { get; set; }
-
-        IList<string> UndoStack { get; }
-
-        void AddCheckPoint(string name);
-
-        void ClearUndoStack();
     }
 
     public class TcUndoRedoClientManager : TiUndoRedoClientManager
     {
-        private readonly List<string> mUndoStack = new List<string>();
-
         public bool SpaceClaimCheckPointHidden { get; set; }
-
-        public IList<string> UndoStack
-        {
-            get
-            {
-                lock (mUndoStack)
-                {
-                    return mUndoStack.ToList();
-                }
-            }
-        }
-
-        public void AddCheckPoint(string name)
-        {
-            lock (mUndoStack)
-            {
-                mUndoStack.Add(name);
-            }
-        }
-
-        public void ClearUndoStack()
-        {
-            lock (mUndoStack)
-            {
-                mUndoStack.Clear();
-            }
-        }
     }
 }
 
@@ -241,7 +194,7 @@ namespace Valdano.DradaRio.AppFW.BaseFramework.UndoRedo
     {
         public void CleanUndoStack()
         {
-            TcComponentRegistry.Instance.GetRegisteredComponent<TiUndoRedoClientManager>()?.ClearUndoStack();
+            // The stand-in keeps no undo stack.
         }
     }
 }

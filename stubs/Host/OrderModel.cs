@@ -34,10 +34,6 @@ namespace Valdano.DradaRio.ApplicationDataSessionInfra
         public int? CalculatedRevision { get; set; }
 
         public int? CompatibleRevision { get; set; }
-
-        public int NcFileCount { get; set; }
-
-        public int SetupReportCount { get; set; }
     }
 
     public class TcOrderModel
@@ -377,9 +373,7 @@ namespace Valdano.DradaRio.ApplicationDataSessionInfra
     // Loads the order model from the TTNG file of the order.
     public abstract class TcDataLoaderBase
     {
-        protected TcDataLoaderBase(TiApplicationSettingsManager settingsManager, TiDocumentManager documentManager,
-            TiDataSessionManager dataSessionManager, TiContextManager contextManager, TiTaskBulletin taskBulletin,
-            Valdano.DradaRio.TechnologyUtility.TcDefaultNamingProvider namingProvider)
+        protected TcDataLoaderBase(Valdano.DradaRio.TechnologyUtility.TcDefaultNamingProvider namingProvider)
         {
             NamingProvider = namingProvider;
         }
@@ -426,7 +420,7 @@ namespace Valdano.DradaRio.TechnologyUtility
         public TcDesignDataLoader(TiApplicationSettingsManager settingsManager, TiDocumentManager documentManager,
             TiDataSessionManager dataSessionManager, TiContextManager contextManager, TiTaskBulletin taskBulletin,
             TcDefaultNamingProvider namingProvider)
-            : base(settingsManager, documentManager, dataSessionManager, contextManager, taskBulletin, namingProvider)
+            : base(namingProvider)
         {
         }
 
@@ -455,7 +449,7 @@ namespace Valdano.DradaRio.TechnologyUtility
         public TcBendDataLoader(TiApplicationSettingsManager settingsManager, TiDocumentManager documentManager,
             TiDataSessionManager dataSessionManager, TiContextManager contextManager, TiTaskBulletin taskBulletin,
             TcDefaultNamingProvider namingProvider)
-            : base(settingsManager, documentManager, dataSessionManager, contextManager, taskBulletin, namingProvider)
+            : base(namingProvider)
         {
         }
 
@@ -476,16 +470,9 @@ namespace Valdano.DradaRio.TechnologyUtility
                     alternative.Name = NamingProvider.GetUniqueName("Alternative", model.Alternatives.Select(a => a.Name));
                 }
 
-                alternative.NcFileCount = Count(DocumentLoader.NcFileMap, result.Id);
-                alternative.SetupReportCount = Count(DocumentLoader.SetupFileMap, result.Id);
                 model.Alternatives.RemoveAll(a => a.Id == result.Id);
                 model.Alternatives.Add(alternative);
             }
-        }
-
-        private static int Count(IDictionary map, Guid id)
-        {
-            return map != null && map.Contains(id) ? (map[id] as IEnumerable)?.Cast<object>().Count() ?? 0 : 0;
         }
     }
 }

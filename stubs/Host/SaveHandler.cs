@@ -34,7 +34,6 @@ namespace Valdano.DradaRio.ValdanoTechnologyInfra.ProcessDataModel
         public TcDesignedPart(TcOrderModel model)
         {
             mModel = model;
-            Name = model.PartName;
         }
 
         public string ImportedFilePath
@@ -113,14 +112,6 @@ namespace Valdano.DradaRio.ValdanoTechnologyInfra.ProcessDataModel
             }
         }
 
-        public void SetTextAttribute(string name, string value)
-        {
-            lock (mModel)
-            {
-                mModel.ComponentAttributes[name] = value;
-            }
-        }
-
         public void RemoveTextAttribute(string name)
         {
             lock (mModel)
@@ -135,7 +126,6 @@ namespace Valdano.DradaRio.ValdanoTechnologyInfra.ProcessDataModel
         public TcCADPart(TcOrderModel model)
         {
             Model = model;
-            Name = model.PartName;
             Component = new TcCADComponent(model);
             CadPartGeometry = new TcCadPartGeometry(model);
         }
@@ -170,9 +160,6 @@ namespace Valdano.DradaRio.CoreComponents.Interface.PDMManager
 {
     public interface TiWritableObjectNode
     {
-        TcPDMObject Object { get; }
-
-        bool IsReleased { get; }
     }
 
     public interface TiPDMManager
@@ -182,46 +169,20 @@ namespace Valdano.DradaRio.CoreComponents.Interface.PDMManager
         void ReleaseNode(TiWritableObjectNode node);
     }
 
+    // The stand-in keeps no bookkeeping of the nodes it hands out.
     public class TcPDMManager : TiPDMManager
     {
         private class TcWritableObjectNode : TiWritableObjectNode
         {
-            public TcPDMObject Object { get; set; }
-
-            public bool IsReleased { get; set; }
-        }
-
-        private readonly List<TiWritableObjectNode> mOpenNodes = new List<TiWritableObjectNode>();
-
-        public IEnumerable<TiWritableObjectNode> OpenNodes
-        {
-            get
-            {
-                lock (mOpenNodes)
-                {
-                    return mOpenNodes.ToList();
-                }
-            }
         }
 
         public TiWritableObjectNode GetWritableObjectNode(TcPDMObject pdmObject)
         {
-            var node = new TcWritableObjectNode { Object = pdmObject };
-            lock (mOpenNodes)
-            {
-                mOpenNodes.Add(node);
-            }
-
-            return node;
+            return new TcWritableObjectNode();
         }
 
         public void ReleaseNode(TiWritableObjectNode node)
         {
-            ((TcWritableObjectNode)node).IsReleased = true;
-            lock (mOpenNodes)
-            {
-                mOpenNodes.Remove(node);
-            }
         }
     }
 }

@@ -32,11 +32,8 @@ namespace Valdano.DradaRio.CoreComponents.Interface.TaskFramework
     {
         public TcTaskToken(bool cancellable)
         {
-            IsCancellable = cancellable;
             CancellationTokenSource = new CancellationTokenSource();
         }
-
-        public bool IsCancellable { get; }
 
         public CancellationTokenSource CancellationTokenSource { get; }
     }
@@ -94,8 +91,6 @@ namespace Valdano.DradaRio.CoreComponents.TaskFramework
         {
             mChildren.Add(token);
         }
-
-        public IEnumerable<TcTaskToken> Children => mChildren;
 
         // Cancelled when any child is cancelled.
         public CancellationTokenSource CancellationTokenSource

@@ -10,7 +10,6 @@ namespace Valdano.DradaRio.ProcessDataModel
     // An object of the order's data model that a task works on.
     public class TcPDMObject
     {
-        public string Name { get; set; }
     }
 
     public class TcLoadDataTaskParam : TcTaskParam

@@ -241,28 +241,23 @@ namespace Valdano.DradaRio.SpaceClaimInfra.Utilities.ApplicationWindowHandler
         void PrepareForShutdown();
     }
 
+    // The stand-in has no windows to bring to the foreground or send to the background.
     public class TcApplicationForegroundHandler : TiApplicationForegroundHandler
     {
-        private readonly TiWindowManager mWindowManager;
-
         public TcApplicationForegroundHandler(TiWindowManager windowManager)
         {
-            mWindowManager = windowManager;
         }
 
         public void BringWorkToForeground()
         {
-            mWindowManager.IsInForeground = true;
         }
 
         public void MoveTecZoneToBackground()
         {
-            mWindowManager.IsInForeground = false;
         }
 
         public void PrepareForShutdown()
         {
-            mWindowManager.IsInForeground = false;
         }
     }
 
@@ -294,17 +289,14 @@ namespace Valdano.DradaRio.AppFW.ViewManagement
             mTitle = title;
         }
 
-        public bool IsShown { get; private set; }
-
         public void ShowNonModalOverlay(string text)
         {
-            IsShown = true;
             Console.WriteLine("[{0}] {1}", mTitle, text);
         }
 
+        // A printed overlay has nothing to take down.
         public void Dispose()
         {
-            IsShown = false;
         }
     }
 }
@@ -313,6 +305,6 @@ namespace Valdano.DradaRio.ApplicationDataSessionInfra
 {
     public static class Resource
     {
-        public static string DradaRio_MESSAGE_CAPTION => "Message";
+        public static string DradaRio_MESSAGE_CAPTION => "DradaRio_MESSAGE_CAPTION";
     }
 }

@@ -23,15 +23,10 @@ namespace Valdano.DradaRio.Common.InfrastructureInterface.MemoryInformation
 
 namespace Valdano.DradaRio.Common.Infrastructure.MemoryInformation
 {
-    // Reads MemTotal and MemAvailable (or MemFree) from /proc/meminfo; a test may pass another file of that form.
+    // Reads MemTotal and MemAvailable (or MemFree) from /proc/meminfo.
     public class TcMemoryInfo : TiMemoryInfo
     {
-        private readonly string mMemInfoPath;
-
-        public TcMemoryInfo(string memInfoPath = "/proc/meminfo")
-        {
-            mMemInfoPath = memInfoPath;
-        }
+        private const string MemInfoPath = "/proc/meminfo";
 
         public bool IsSystemMemoryLow(uint lowMemoryPercent)
         {
@@ -63,7 +58,7 @@ namespace Valdano.DradaRio.Common.Infrastructure.MemoryInformation
             Dictionary<string, ulong> values = Read();
             if (!values.ContainsKey(key))
             {
-                throw new InvalidOperationException(key + " is missing in " + mMemInfoPath);
+                throw new InvalidOperationException(key + " is missing in " + MemInfoPath);
             }
             return values[key];
         }
@@ -71,7 +66,7 @@ namespace Valdano.DradaRio.Common.Infrastructure.MemoryInformation
         private Dictionary<string, ulong> Read()
         {
             var values = new Dictionary<string, ulong>();
-            foreach (string line in File.ReadAllLines(mMemInfoPath))
+            foreach (string line in File.ReadAllLines(MemInfoPath))
             {
                 string[] parts = line.Split(new[] { ':', ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 ulong value;
@@ -97,11 +92,8 @@ namespace Valdano.DradaRio.Common.Infrastructure.Exceptions
 {
     public class TcErrorReporter : TiErrorReporter
     {
-        private readonly TiInteractionService mInteractionService;
-
         public TcErrorReporter(TiInteractionService interactionService)
         {
-            mInteractionService = interactionService;
         }
 
         // The messages of the exception and of all its inner exceptions, outermost first.
@@ -122,7 +114,7 @@ namespace Valdano.DradaRio.Common.Infrastructure.Exceptions
 
 namespace Valdano.DradaRio.Common.Infrastructure.TempFiles
 {
-    public class TcTempFile : IDisposable
+    public class TcTempFile
     {
         public TcTempFile(string path)
         {
@@ -131,14 +123,6 @@ namespace Valdano.DradaRio.Common.Infrastructure.TempFiles
 
         public string Path { get; }
         public bool KeepFile { get; set; }
-
-        public void Dispose()
-        {
-            if (!KeepFile && File.Exists(Path))
-            {
-                File.Delete(Path);
-            }
-        }
     }
 
     public interface TiTempFileFactory

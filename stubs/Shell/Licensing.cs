@@ -1,9 +1,6 @@
 // Stand-in for the licence server client: there is no licence server, so every check refuses.
 using System;
 using System.Collections.Generic;
-using System.Runtime.Serialization;
-using System.Security.Cryptography;
-using System.Text;
 using Valdano.DradaRio.Common.Infrastructure.Exceptions;
 using Valdano.Licensing.Base.Results;
 
@@ -51,10 +48,8 @@ namespace Valdano.DradaRio.SystemFW.Licensing
 
         public static string GetLicenseCheckResponse(string challenge, TeFeatureId featureId, bool status)
         {
-            using (var sha = SHA256.Create())
-            {
-                return Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(challenge + "|" + featureId + "|" + status)));
-            }
+            // Asked only after a check grants the licence, which no check here does.
+            return null;
         }
 
         public static bool IsResponseValid(string response, string expectedResponse)
@@ -68,10 +63,6 @@ namespace Valdano.DradaRio.SystemFW.Licensing
     public class TcLicensingException : TcException
     {
         public TcLicensingException(string message) : base(message)
-        {
-        }
-
-        protected TcLicensingException(SerializationInfo info, StreamingContext context) : base(info, context)
         {
         }
     }

@@ -255,9 +255,5 @@ namespace Valdano.DradaRio.SystemFW.Interface
         public TcUnhandledException(string message) : base(message)
         {
         }
-
-        protected TcUnhandledException(SerializationInfo info, StreamingContext context) : base(info, context)
-        {
-        }
     }
 }
