@@ -1,8 +1,8 @@
 using System;
-using System.Configuration;
 using System.Threading;
 using Valdano.DradaRio.AppFW.BaseFramework;
 using Valdano.DradaRio.AppFW.BaseFramework.AppFWInterface;
+using Valdano.DradaRio.AppFW.BaseFramework.ApplicationSettings;
 using Valdano.DradaRio.Common.CadCamConnector.CadCamService;
 using Valdano.DradaRio.SystemFW;
 using Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik;
@@ -72,9 +72,10 @@ namespace Valdano.DradaRio.Examples.Host
 
             // With the console channel on, the connector reads standard input; otherwise this program does.
             WaitHandle inputEnded = TcCadCamService.ConsoleInputEnded;
-            bool consoleChannel = string.Equals(ConfigurationManager.AppSettings["ConsoleChannel"], "true",
-                                      StringComparison.OrdinalIgnoreCase) && address.Length > 0;
-            if (!consoleChannel)
+            bool consoleChannel = false;
+            TcComponentRegistry.Instance.GetRegisteredComponent<TiApplicationSettingsManager>()
+                .TryGetValue("ConsoleChannel", ref consoleChannel);
+            if (!consoleChannel || address.Length == 0)
             {
                 var ended = new ManualResetEvent(false);
                 new Thread(() =>

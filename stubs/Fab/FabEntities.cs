@@ -6,7 +6,6 @@ using Valdano.DradaRio.FabWcfContract;
 using Valdano.DradaRio.FadInterface;
 using Valdano.DradaRio.FabWcfContract.Cut;
 using Valdano.DradaRio.FadInterface.Bend;
-using Valdano.DradaRio.FadInterface.Cut;
 using Valdano.DradaRio.FadInterface.Design;
 using Valdano.DradaRio.FadInterface.PartsLabelling;
 

@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Valdano.DradaRio.AppFW.DocumentManagement;
-using Valdano.DradaRio.AppFW.MVVM.ViewModel;
 using Valdano.DradaRio.ApplicationDataSessionInfra;
 using Valdano.DradaRio.CoreComponents.Interface.PersistenceInterface;
 using Valdano.DradaRio.CoreComponents.Interface.TaskFramework;

@@ -9,7 +9,6 @@ using Valdano.DradaRio.AppFW.BaseFramework.ApplicationSettings;
 using Valdano.DradaRio.AppFW.DocumentManagement;
 using Valdano.DradaRio.AppFW.MVVM.ViewModel;
 using Valdano.DradaRio.ApplicationDataSessionInfra;
-using Valdano.DradaRio.Common.TtngReadWriteImpl;
 using Valdano.DradaRio.Common.TtngReadWriteInterface;
 using Valdano.DradaRio.CoreComponents.Interface.PersistenceInterface;
 using Valdano.DradaRio.CoreComponents.Interface.TaskFramework;

@@ -5,9 +5,7 @@ using System.Configuration;
 using System.Globalization;
 using System.Threading;
 using System.Threading.Tasks;
-using Valdano.DradaRio.AppFW.BaseFramework.AppFWInterface;
 using Valdano.DradaRio.AppFW.ViewManagement;
-using Valdano.DradaRio.Common.Infrastructure.Logging;
 using Valdano.DradaRio.Common.InfrastructureInterface;
 using Valdano.DradaRio.SystemFW;
 

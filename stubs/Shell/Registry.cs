@@ -1,7 +1,6 @@
 // Stand-in for the host application's component registry and framework interface provider, which builds the in-process host.
 using System;
 using System.Collections.Generic;
-using Valdano.DradaRio.AppFW.BaseFramework;
 using Valdano.DradaRio.AppFW.BaseFramework.AppFWInterface;
 using Valdano.DradaRio.AppFW.BaseFramework.ApplicationSettings;
 using Valdano.DradaRio.AppFW.BaseFramework.UndoRedo;
