@@ -82,12 +82,24 @@ namespace LanmeVik.Tests
                 Assert.NotEqual(claimed, host.Fab.FindPart(1001).LeaseExpires);
                 Assert.Equal(TeActionState.InWork, host.Fab.FindPart(1001).ActionState);
 
-                session.Close();
+                // The release waits at FAB while the next renewal comes due: that renewal neither claims the part
+                // again nor fails on the released part and reports the connection lost.
+                Thread.Sleep(3500);
+                var log = TestHost.Capture(() =>
+                {
+                    System.Threading.Tasks.Task close;
+                    lock (host.Fab.SyncRoot)
+                    {
+                        close = System.Threading.Tasks.Task.Run(() => session.Close());
+                        Thread.Sleep(3000);
+                    }
+                    Assert.True(close.Wait(10000));
+                    Thread.Sleep(500);
+                });
                 Assert.Equal(TeActionState.Null, host.Fab.FindPart(1001).ActionState);
                 Assert.Equal(1, host.Count("DocumentClosed 1001"));
                 Assert.Null(wiring.Sessions.TryGetSession(1001));
-                // A renewal after the release would fail on the released part and report the connection lost.
-                Assert.DoesNotContain("[23310093]", TestHost.Capture(() => Thread.Sleep(5500)));
+                Assert.DoesNotContain("[23310093]", log);
             }
         }
 
@@ -189,7 +201,7 @@ namespace LanmeVik.Tests
                 Assert.True(SpinWait.SpinUntil(() => output.ToString().Contains("[y/n]"), 10000));
                 input.Lines.Add("n");
                 Assert.True(application.Exited.WaitOne(10000));
-                Assert.StartsWith("[23310091", application.ExitReason);
+                Assert.Equal("[23310091: sleep]", application.ExitReason);
                 Assert.True(sketch.IsClosed);
                 // The console channel goes on reading requests after the answer.
                 input.Lines.Add("GetProductVersion");

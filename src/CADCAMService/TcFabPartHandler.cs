@@ -369,8 +369,8 @@ namespace Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.CADCAMService
             var loadOptions = TePartLoadOptions.LoadBaseGeoPart;
 
             Valdano.DradaRio.FadInterface.TiPart part = this.PartFacade.GetPart(fabDocumentId, loadOptions);
-            // An unknown id may make this throw instead of returning false.
-            return part.IsAssembly;
+            // An unknown id, for which no part is returned, is no assembly.
+            return part != null && part.IsAssembly;
         }
 
         public IEnumerable<TiPart> GetSubParts(long fabDocumentId)
@@ -379,7 +379,7 @@ namespace Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.CADCAMService
             var loadOptions = TePartLoadOptions.LoadAll;
 
             Valdano.DradaRio.FadInterface.TiPart part = this.PartFacade.GetPart(fabDocumentId, loadOptions);
-            if (part.IsAssembly)
+            if (part != null && part.IsAssembly)
             {
                 // This returns a deferred query over the loaded details, while the non-assembly
                 // path returns an empty list.

@@ -44,8 +44,9 @@ namespace Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.CADCAMService
 			// a success does not report a restored one.
 			mConnectedToFab = true;
 			UpdateActionState(TeActionState.InWork);
-			// The first claim is made synchronously above; the timer only keeps renewing it.
-			mPartActionStateUpdateTimer = new SystemFW.TcNonReentrantTimer(() => { UpdateActionState(TeActionState.InWork); }, LEASE_TIMEOUT / 2d);
+			// The first claim is made synchronously above; the timer only keeps renewing it, and a
+			// renewal that finds the timer already disposed claims nothing.
+			mPartActionStateUpdateTimer = new SystemFW.TcNonReentrantTimer(() => { lock (PartLock) if (mPartActionStateUpdateTimer != null) UpdateActionState(TeActionState.InWork); }, LEASE_TIMEOUT / 2d);
 			return PartFacade.LoadSynchronizedTtngDocument(part.Id);
 		}
 
@@ -90,24 +91,24 @@ namespace Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.CADCAMService
 		/// </summary>
 		protected override void ReleasePartCore()
 		{
-			// Clears the claim before the timer is disposed, so the part is released at the
-			// service rather than left to expire.
-			UpdateActionState(TeActionState.Null);
+			// Disposes the timer before the claim is cleared, so no renewal claims the part again
+			// after the release; the part is released at the service rather than left to expire.
 			Dispose(true);
+			UpdateActionState(TeActionState.Null);
 		}
 
 		public override void Dispose(bool disposing)
 		{
 			if (disposing)
 			{
-				// The timer is stopped after base cleanup, so a pending renewal can still run
-				// until this point.
-				base.Dispose(true);
+				// The timer is stopped before base cleanup, so no renewal runs against a disposed
+				// handler.
 				if (mPartActionStateUpdateTimer != null)
 				{
 					mPartActionStateUpdateTimer.Dispose();
 					mPartActionStateUpdateTimer = null;
 				}
+				base.Dispose(true);
 			}
 		}
 	}

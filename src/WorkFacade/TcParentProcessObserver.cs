@@ -29,9 +29,8 @@ namespace Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.WorkFacade
 					// Without this, the Exited event is never raised.
 					mParentProc.EnableRaisingEvents = true;
 					mParentProc.Exited += OnParentProcExited;
-					// The name comes from the parent's main window title and is only used in
-					// messages.
-					mParentProcessName = Path.GetFileNameWithoutExtension(mParentProc.MainWindowTitle);
+					// The name is the parent's process name and is only used in messages.
+					mParentProcessName = mParentProc.ProcessName;
 				}
 			}
 			catch (ArgumentException)
@@ -85,6 +84,12 @@ namespace Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.WorkFacade
 			if (mParentProc != null)
 			{
 				mParentProc.Exited -= OnParentProcExited;
+				mParentProc.Dispose();
+			}
+
+			if (mShutdownHandler != null)
+			{
+				mShutdownHandler.TecZoneShuttingDown -= UnregisterObserver;
 			}
 
 			// There is no finalizer; this only marks the object as cleaned up.
