@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.Globalization;
-using System.IO;
 using System.Runtime.Remoting.Contexts;
 using Valdano.DradaRio.Common.Infrastructure.Logging;
 using Valdano.DradaRio.SystemFW.Helper;
