@@ -87,7 +87,7 @@ namespace Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.WorkFacade.InputProce
 		/// </summary>
 		protected override IEnumerable<string> GetNoSaveTasks()
 		{
-			return new[] { BentTaskNames.ReplaceAlternativeContents };
+			return new[] { BendTaskNames.ReplaceAlternativeContents };
 		}
 
         //Schedule a UI Async task after all the blocking processing of MockClient is completed. 

@@ -25,7 +25,7 @@ namespace Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.WorkFacade.InputProce
 	    /// </summary>
 	    public TsWorkTask GetLoadDataTask(TcDataLoaderBase dataLoader, Guid token)
 	    {
-	        var taskId = new TcTaskTypeIdentification(BentTaskNames.LoadBendData);
+	        var taskId = new TcTaskTypeIdentification(BendTaskNames.LoadBendData);
 	        var param = new TcLoadDataTaskParam(new List<TcPDMObject>(),dataLoader,token);            
 	        // TcTaskToken is created with true for the load task.
 	        return new TsWorkTask { TaskId = taskId, TaskParam = param, TaskToken = new TcTaskToken(true) };
@@ -39,8 +39,8 @@ namespace Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.WorkFacade.InputProce
 	    {
 	        return new[]
 	        {
-	            BentTaskNames.AlternativeEmpty, BentTaskNames.AlternativeCalculation,
-	            BentTaskNames.Machine, BentTaskNames.AlternativeName, BentTaskNames.SetToolList,
+	            BendTaskNames.AlternativeEmpty, BendTaskNames.AlternativeCalculation,
+	            BendTaskNames.Machine, BendTaskNames.AlternativeName, BendTaskNames.SetToolList,
 	            "Change_Alternative_Compatible_Revision",
 	            "Reset_Alternative_Compatible_Revision"
 	        };

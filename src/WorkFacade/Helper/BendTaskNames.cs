@@ -3,7 +3,7 @@ namespace Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.WorkFacade.Helper
     /// <summary>
     /// Task type ids of the bend work tasks, as the bend task converter writes them.
     /// </summary>
-    internal static class BentTaskNames
+    internal static class BendTaskNames
     {
         public const string LoadBendData = "Load_Bend_Data";
         public const string AlternativeEmpty = "Compute_Empty_Alternative";
