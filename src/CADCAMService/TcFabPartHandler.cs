@@ -186,13 +186,13 @@ namespace Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.CADCAMService
             if (queriedPart != null)
             {
                 // get geo file resource of queried root part
-                var roofFileRes = queriedPart.Details.Resources.FirstOrDefault(res => res.ResourceType == TePartFileResourceTypes.Geo);
+                var rootFileRes = queriedPart.Details.Resources.FirstOrDefault(res => res.ResourceType == TePartFileResourceTypes.Geo);
 
-                if (roofFileRes != null)
+                if (rootFileRes != null)
                 {
                     // First() throws if the facade returns no resource for this id. The null check
                     // that follows only covers a null element.
-                    var geoFileRes = this.PartFacade.GetFileResources(roofFileRes.Id, TeFileResourceLoadOption.WithStream).First();
+                    var geoFileRes = this.PartFacade.GetFileResources(rootFileRes.Id, TeFileResourceLoadOption.WithStream).First();
 
                     // A Geo resource is returned only if its file extension is .GEO or .GMT. Any
                     // other extension gives a null result.
@@ -224,13 +224,13 @@ namespace Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.CADCAMService
             if (queriedPart != null)
             {
                 // get geo file resource of queried root part
-                var roofFileRes = queriedPart.Details.Resources.FirstOrDefault(res => res.ResourceType == TePartFileResourceTypes.Geo);
+                var rootFileRes = queriedPart.Details.Resources.FirstOrDefault(res => res.ResourceType == TePartFileResourceTypes.Geo);
 
-                if (roofFileRes != null)
+                if (rootFileRes != null)
                 {
                     // Unlike GetOriginalGeoFile, this does not check the file extension, so a Geo
                     // resource with any extension counts as available.
-                    var geoFileRes = this.PartFacade.GetFileResources(roofFileRes.Id, TeFileResourceLoadOption.WithStream).First();
+                    var geoFileRes = this.PartFacade.GetFileResources(rootFileRes.Id, TeFileResourceLoadOption.WithStream).First();
 
                     if (geoFileRes != null)
                     {
@@ -278,11 +278,11 @@ namespace Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.CADCAMService
             if (queriedPart != null)
             {
                 // get geo file resource of queried root part
-                var roofFileRes = queriedPart.Details.Resources.FirstOrDefault(res => res.ResourceType == TePartFileResourceTypes.Geo);
+                var rootFileRes = queriedPart.Details.Resources.FirstOrDefault(res => res.ResourceType == TePartFileResourceTypes.Geo);
 
-                if (roofFileRes != null)
+                if (rootFileRes != null)
                 {
-                    geoFileRes = this.PartFacade.GetFileResources(roofFileRes.Id, TeFileResourceLoadOption.WithStream).First();
+                    geoFileRes = this.PartFacade.GetFileResources(rootFileRes.Id, TeFileResourceLoadOption.WithStream).First();
                 }
             }
 

@@ -142,14 +142,14 @@ namespace Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.WorkFacade.InputProce
 		/// Returns true only when a tracing marker was reset and a status message reported; a null
 		/// or deleted component returns false.
 		/// </summary>
-		private bool UpdatePartLabellingData(TcCADPart cadPart, TiPartDesignLabelling partLebellingData)
+		private bool UpdatePartLabellingData(TcCADPart cadPart, TiPartDesignLabelling partLabellingData)
 		{
 			bool isUpdated = false;
 			if (cadPart != null && cadPart.Component != null && !cadPart.Component.IsDeleted)
 			{
 				var modelerPart = cadPart.Component.ModelerPart;
 
-				if (modelerPart != null && partLebellingData != null && partLebellingData.Template != null)
+				if (modelerPart != null && partLabellingData != null && partLabellingData.Template != null)
 				{
 					var manuallyDefinedLabellingData = modelerPart.GetPartLabellingData();
 
@@ -157,7 +157,7 @@ namespace Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.WorkFacade.InputProce
 					// on the part.
 					if (manuallyDefinedLabellingData.Item1 != null &&
 						!string.IsNullOrEmpty(manuallyDefinedLabellingData.Item2) &&
-						(partLebellingData.Template.Name != manuallyDefinedLabellingData.Item2))
+						(partLabellingData.Template.Name != manuallyDefinedLabellingData.Item2))
 					{
 
 						//reset TracingMarker to automatic default to True. We need to do this as ReApply() checks if TracingMarker exists ,
@@ -166,11 +166,11 @@ namespace Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.WorkFacade.InputProce
 
 						// With a different template and alignment No, a No quality attribute
 						// replaces the removed marker; other alignments only lose the marker.
-						if (partLebellingData.Alignment == TePartsLabellingAlignment.No)
+						if (partLabellingData.Alignment == TePartsLabellingAlignment.No)
 						{
 							//no label selected for assigned customer, Hence assign No to TracingMarker
 							var tracingMarker = new TsQualtityAttribute("Teilekennzeichnung",
-								partLebellingData.Template.Name, TeQualityAttributeType.No);
+								partLabellingData.Template.Name, TeQualityAttributeType.No);
 
 							// Runs through TcKernel.Execute so the attribute change happens inside
 							// a kernel operation.
@@ -184,8 +184,8 @@ namespace Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.WorkFacade.InputProce
 					}
 					else if (manuallyDefinedLabellingData.Item1 != null &&
 						!string.IsNullOrEmpty(manuallyDefinedLabellingData.Item2) &&
-						(partLebellingData.Template.Name == manuallyDefinedLabellingData.Item2) &&
-						partLebellingData.Alignment != TePartsLabellingAlignment.No)
+						(partLabellingData.Template.Name == manuallyDefinedLabellingData.Item2) &&
+						partLabellingData.Alignment != TePartsLabellingAlignment.No)
 					{
 						//reset TracingMarker to automatic default to True. We need to do this as ReApply() checks if TracingMarker exists ,
 						//if exists then it wont perform any function, hence removing existing TracingMarker value.
@@ -196,7 +196,7 @@ namespace Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.WorkFacade.InputProce
 						isUpdated = true;
 					}
 				}
-				else if (modelerPart != null && partLebellingData == null)
+				else if (modelerPart != null && partLabellingData == null)
 				{
 					//check if we had any part label before property changed.
 					var manuallyDefinedLabellingData = modelerPart.GetPartLabellingData();

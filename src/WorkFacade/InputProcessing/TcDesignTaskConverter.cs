@@ -37,7 +37,7 @@ namespace Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.WorkFacade.InputProce
                         { "Set_RawMaterial".ToUpperInvariant(), RawMaterialTaskConvertor },
                         {
                             "Set_Design_Tool_List_Task".ToUpperInvariant(),
-                            SetDesignTollistTaskConverter
+                            SetDesignToolListTaskConverter
                         },
                         {
                             "Dissolve_Assembly".ToUpperInvariant(),
@@ -179,7 +179,7 @@ namespace Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.WorkFacade.InputProce
         /// Checks that the named tool list exists among the bend segment lists before building the
         /// task, so an unknown name fails here instead of during execution.
         /// </summary>
-        private TsWorkTask SetDesignTollistTaskConverter(TcControlTaskParam controlTaskParam)
+        private TsWorkTask SetDesignToolListTaskConverter(TcControlTaskParam controlTaskParam)
         {
             var setToollistTaskParam = controlTaskParam as TcSetDesignToollistTaskParam;
             TcExceptionUtility.CheckObjectArgumentIsNotNull(

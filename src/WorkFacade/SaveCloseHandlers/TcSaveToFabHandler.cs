@@ -38,7 +38,7 @@ using Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.CADCAMService;
 using Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.WorkFacade.Exceptions;
 using SpaceClaim.Api.V16;
 using SpaceClaim.Api.V16.Geometry;
-using TmpTiRawMaterialInfo = Valdano.DradaRio.Common.ServiceFacadeUtilityInterface.MaterialLibrary.TiRawMaterialInfo;
+using TiRawMaterialInfo = Valdano.DradaRio.Common.ServiceFacadeUtilityInterface.MaterialLibrary.TiRawMaterialInfo;
 
 
 namespace Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.WorkFacade.SaveCloseHandlers
@@ -524,7 +524,7 @@ namespace Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.WorkFacade.SaveCloseH
                             fabPart = this.mPartFacade.ImportPartGeometry(fabPart, TeGeometryImportMode.AdoptByGeometry);
                             fabPart = this.mPartFacade.UpdatePart(fabPart, TeBendWorkFileSyncMode.Full, null);
 
-                            TmpTiRawMaterialInfo rawMaterialsInfo = part.RawMaterialInfo;
+                            TiRawMaterialInfo rawMaterialsInfo = part.RawMaterialInfo;
                             if (rawMaterialsInfo != null)
                             {
                                 fabPart.DesignPresetting.RawMaterial = new TcRawMaterial { Id = rawMaterialsInfo.Id };
@@ -565,17 +565,17 @@ namespace Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.WorkFacade.SaveCloseH
                                 allPartDetail.positionY = newPosition.Y * 1000;
 
                                 // Checking mirror of copies
-                                Frame monitorComponentFrame = component.Content.CoordinateSystems.First().Frame;
-                                Frame monitorComponentTemplateFrame = component.Template.CoordinateSystems.First().Frame;
+                                Frame componentFrame = component.Content.CoordinateSystems.First().Frame;
+                                Frame componentTemplateFrame = component.Template.CoordinateSystems.First().Frame;
 
                                 // Verify if the z-axis is parallel or anti-parallel to z-axis of template frame.
-                                if (!monitorComponentFrame.DirZ.Z.Equals(monitorComponentTemplateFrame.DirZ.Z))
+                                if (!componentFrame.DirZ.Z.Equals(componentTemplateFrame.DirZ.Z))
                                 {
                                     allPartDetail.mirrored = true;
                                     // For a mirrored copy the angle is read from a frame with X
                                     // negated, which reverts the flip, so the rotation is measured
                                     // on an unmirrored frame.
-                                    Matrix mappingMatrix = Matrix.CreateMapping(Frame.Create(monitorComponentFrame.Origin, -monitorComponentFrame.DirX, monitorComponentFrame.DirY));
+                                    Matrix mappingMatrix = Matrix.CreateMapping(Frame.Create(componentFrame.Origin, -componentFrame.DirX, componentFrame.DirY));
                                     mappingMatrix.TryGetRotation(out _, out double angle);
                                     // TryGetRotation gives radians; for example π/2 becomes 90
                                     // degrees.
