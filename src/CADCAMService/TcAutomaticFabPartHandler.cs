@@ -24,13 +24,11 @@ namespace Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.CADCAMService
             if (ttngDocumentPackage == null || !string.IsNullOrEmpty(actionStream))
             {
                 //load as synchronized stream
-                byte[] synchronizedStream = PartFacade.LoadSynchronizedTtngDocument(part.Id, actionStream);
-                return synchronizedStream;
+                return PartFacade.LoadSynchronizedTtngDocument(part.Id, actionStream);
             }
 
-            byte[] ttngStream = this.PartFacade.GetFileResources(ttngDocumentPackage.Id,
-                                                                 TeFileResourceLoadOption.Body).Single().Stream;
-            return ttngStream;
+            return this.PartFacade.GetFileResources(ttngDocumentPackage.Id,
+                                                    TeFileResourceLoadOption.Body).Single().Stream;
         }
     }
 }

@@ -213,9 +213,7 @@ namespace Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.CADCAMService
                 mPartLoadStrategy, mPartFacade, partStateNotifier, errorReporter, documentManager, inputProcessors,
                 closePartCallbacks, mCutJobFacade);
 
-            var cadCamSessionManager = new TcCadCamSessionManager(cadCamSessionFactory, partStateNotifier);
-
-            return cadCamSessionManager;
+            return new TcCadCamSessionManager(cadCamSessionFactory, partStateNotifier);
         }
     }
 }

@@ -122,10 +122,7 @@ namespace Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.CADCAMService
         {
             // Only the base geometry is loaded here, which is less than the LoadAll used by the
             // metadata lookups below.
-            var loadOptions = TePartLoadOptions.LoadBaseGeoPart;
-
-            Valdano.DradaRio.FadInterface.TiPart part = this.PartFacade.GetPart(fabDocumentId, loadOptions);
-            return part;
+            return this.PartFacade.GetPart(fabDocumentId, TePartLoadOptions.LoadBaseGeoPart);
         }
 
         public void ReleasePart()
@@ -178,8 +175,7 @@ namespace Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.CADCAMService
 
             if (prt != null)
             {
-                var loadOptions = TePartLoadOptions.LoadAll;
-                queriedPart = this.PartFacade.GetPart(prt, loadOptions);
+                queriedPart = this.PartFacade.GetPart(prt, TePartLoadOptions.LoadAll);
             }
             
             // check if queriedPart has Geo file resource
@@ -216,8 +212,7 @@ namespace Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.CADCAMService
 
             if (prt != null)
             {
-                var loadOptions = TePartLoadOptions.LoadAll;
-                queriedPart = this.PartFacade.GetPart(prt, loadOptions);
+                queriedPart = this.PartFacade.GetPart(prt, TePartLoadOptions.LoadAll);
             }
 
             // check if queriedPart has Geo file resource
@@ -270,8 +265,7 @@ namespace Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.CADCAMService
 
             if (prt != null)
             {
-                var loadOptions = TePartLoadOptions.LoadAll;
-                queriedPart = this.PartFacade.GetPart(prt, loadOptions);
+                queriedPart = this.PartFacade.GetPart(prt, TePartLoadOptions.LoadAll);
             }
 
             // check if queriedPart has Geo file resource
@@ -315,8 +309,7 @@ namespace Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.CADCAMService
 
             if (prt != null)
             {
-                var loadOptions = TePartLoadOptions.LoadAll;
-                queriedPart = this.PartFacade.GetPart(prt, loadOptions);
+                queriedPart = this.PartFacade.GetPart(prt, TePartLoadOptions.LoadAll);
             }
 
             if (queriedPart != null)
@@ -339,8 +332,7 @@ namespace Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.CADCAMService
 
             if (prt != null)
             {
-                var loadOptions = TePartLoadOptions.LoadAll;
-                queriedPart = this.PartFacade.GetPart(prt, loadOptions);
+                queriedPart = this.PartFacade.GetPart(prt, TePartLoadOptions.LoadAll);
             }
             
             if (queriedPart != null)
@@ -358,17 +350,13 @@ namespace Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.CADCAMService
         /// </summary>
         public byte[] GetPartFromFab(long fabDocumentId)
         {
-            var loadOptions = TePartLoadOptions.LoadBaseGeoPart;
-
-            Valdano.DradaRio.FadInterface.TiPart part = this.PartFacade.GetPart(fabDocumentId, loadOptions);
+            Valdano.DradaRio.FadInterface.TiPart part = this.PartFacade.GetPart(fabDocumentId, TePartLoadOptions.LoadBaseGeoPart);
             return LoadTTNGFileFromFabCore(part, null);
         }
 
         public bool IsAssembly(long fabDocumentId)
         {
-            var loadOptions = TePartLoadOptions.LoadBaseGeoPart;
-
-            Valdano.DradaRio.FadInterface.TiPart part = this.PartFacade.GetPart(fabDocumentId, loadOptions);
+            Valdano.DradaRio.FadInterface.TiPart part = this.PartFacade.GetPart(fabDocumentId, TePartLoadOptions.LoadBaseGeoPart);
             // An unknown id, for which no part is returned, is no assembly.
             return part != null && part.IsAssembly;
         }
@@ -376,9 +364,7 @@ namespace Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.CADCAMService
         public IEnumerable<TiPart> GetSubParts(long fabDocumentId)
         {
             List<TiPart> resultSubParts = new List<TiPart>();
-            var loadOptions = TePartLoadOptions.LoadAll;
-
-            Valdano.DradaRio.FadInterface.TiPart part = this.PartFacade.GetPart(fabDocumentId, loadOptions);
+            Valdano.DradaRio.FadInterface.TiPart part = this.PartFacade.GetPart(fabDocumentId, TePartLoadOptions.LoadAll);
             if (part != null && part.IsAssembly)
             {
                 // This returns a deferred query over the loaded details, while the non-assembly
@@ -402,8 +388,7 @@ namespace Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.CADCAMService
             
             if (prt != null)
             {
-                var loadOptions = TePartLoadOptions.LoadAll;
-                var qPart = this.PartFacade.GetPart(prt, loadOptions);
+                var qPart = this.PartFacade.GetPart(prt, TePartLoadOptions.LoadAll);
                 if (qPart != null && qPart.Details != null && qPart.Details.Design != null)
                 {
                     revision = qPart.Details.Design.Revision;
@@ -426,8 +411,7 @@ namespace Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.CADCAMService
 
             if (prt != null)
             {
-                var loadOptions = TePartLoadOptions.LoadAll;
-                queriedPart = this.PartFacade.GetPart(prt, loadOptions);
+                queriedPart = this.PartFacade.GetPart(prt, TePartLoadOptions.LoadAll);
             }
 
             // Any() throws if BendSolutions is null. An empty collection gives an empty name list.
@@ -454,8 +438,7 @@ namespace Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.CADCAMService
 
             if (prt != null)
             {
-                var loadOptions = TePartLoadOptions.LoadAll;
-                queriedPart = this.PartFacade.GetPart(prt, loadOptions);
+                queriedPart = this.PartFacade.GetPart(prt, TePartLoadOptions.LoadAll);
             }
             if (queriedPart != null)
             {
@@ -494,8 +477,7 @@ namespace Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.CADCAMService
 
             if (prt != null)
             {
-                var loadOptions = TePartLoadOptions.LoadAll;
-                queriedPart = this.PartFacade.GetPart(prt, loadOptions);
+                queriedPart = this.PartFacade.GetPart(prt, TePartLoadOptions.LoadAll);
                 if (queriedPart != null)
                 {
                     // the comment of the part at FAB

@@ -45,11 +45,10 @@ namespace Valdano.DradaRio.ValdanoTechnologyInfra.LanmeVik.CADCAMService
 
         public bool CloseTecZone(string reason)
         {
-            bool wasClosed = CloseTecZoneCore(reason,
-                                              (msg, caption) =>
-                                              mInteractionService.GetYesNoCancelConfirmation(msg, caption,
-                                                                                             TeConfirmationIcon.Question));
-            return wasClosed;
+            return CloseTecZoneCore(reason,
+                                    (msg, caption) =>
+                                    mInteractionService.GetYesNoCancelConfirmation(msg, caption,
+                                                                                   TeConfirmationIcon.Question));
         }
 
         /// <summary>
