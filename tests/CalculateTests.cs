@@ -22,7 +22,7 @@ using Xunit;
 namespace LanmeVik.Tests
 {
     /// <summary>
-    /// Job 4 (Calculate), job 5 (Cancel), job 9 (low memory) and job 7 for the automatic worker (shutdown waits),
+    /// Calculate, Cancel, the low-memory check and the automatic worker's shutdown (it waits for calculations),
     /// the Calculate error paths and the session rules they rest on.
     /// </summary>
     public class CalculateTests

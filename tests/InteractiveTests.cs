@@ -26,7 +26,7 @@ using Xunit;
 
 namespace LanmeVik.Tests
 {
-    /// <summary>Job 3 (OpenDocument, interactive), job 7 (interactive shutdown) and job 8 (parent process).</summary>
+    /// <summary>Interactive OpenDocument, the interactive shutdown and the parent process's end.</summary>
     public class InteractiveTests
     {
         private static readonly Guid Alt1 = Guid.Parse("6f1c2a10-0000-4000-8000-000000000001");

@@ -22,7 +22,7 @@ using static Valdano.DradaRio.FadInterface.TePartFileResourceTypes;
 
 namespace LanmeVik.Tests
 {
-    /// <summary>Job 10 (the host's queries on the part handler) and job 11 (the host's save entries of the save handler).</summary>
+    /// <summary>The host's queries on the part handler and the host's save entries of the save handler.</summary>
     public class LoadSaveHandlerTests : IDisposable
     {
         private static readonly Guid Alt2 = Guid.Parse("6f1c2a10-0000-4000-8000-000000000002");

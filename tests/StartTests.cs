@@ -6,7 +6,7 @@ using Xunit;
 
 namespace LanmeVik.Tests
 {
-    /// <summary>Job 1 (start and stop), job 2 (CanOpenDocument) and job 6 (close requests).</summary>
+    /// <summary>Start and stop, CanOpenDocument and close requests.</summary>
     public class StartTests
     {
         [Fact]
